@@ -38,7 +38,7 @@ namespace PropertyCalculator
 		/// Maps the configured DataType label to a calculation. The case strings must match the
 		/// configured labels exactly. An unknown label returns null, so callers must handle null.
 		/// </summary>
-		public static ICalculation GetCalculationFromCalculatedPropertyConfig(CommonCalculationSettings calculationSettings, IEnumerable<ObjectClass> possibleCLasses)
+		public static ICalculation GetCalculationFromCalculatedPropertyConfig(CommonCalculationSettings calculationSettings, IEnumerable<ObjectClass> possibleCLasses = null)
 		{
 			AutomaticValueProperty calculatedProperty = calculationSettings.AutomaticValueProperty;
 			switch (calculatedProperty.DataType)

@@ -33,7 +33,7 @@ namespace PropertyCalculator
             CommonCalculationSettings calculationSettings, 
             CreateObjectsCalculationConfig createObjectConfs,
             bool keepPreviousContent,
-            ITaskProcessingJob<CreateObjectTaskDirective> backgroundJob) : base(calculationSettings)
+            ITaskProcessingJob<CreateObjectTaskDirective> backgroundJob = null) : base(calculationSettings)
         {
             this.createObjectConfs = createObjectConfs;
             this.keepPreviousContent = keepPreviousContent;

@@ -32,7 +32,7 @@ namespace PropertyCalculator
         /// Deferred objects are stored as "type,id" keys without a version and are de-duplicated,
         /// so repeated versions of one object queue it only once.
         /// </summary>
-        public void AddObjects(List<ObjVerEx> newObjects, bool updateNow)
+        public void AddObjects(List<ObjVerEx> newObjects, bool updateNow = false)
         {
             if(updateNow)
             {
@@ -70,7 +70,7 @@ namespace PropertyCalculator
             {
                 // Reads the storage again on each attempt so that entries written concurrently by
                 // other processes are kept.
-                var currentNVS = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemWide, Constants.RelatedObjectUpdateNVSName);
+                var currentNVS = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemTypedNVS, Constants.NVS_namespace_objectupdate);
                 var oldNVS = currentNVS.Clone();
                 foreach(string object2update in _listOfObjectsToNVS)
                     currentNVS[object2update] = DateTime.UtcNow.ToString("yyyy.MM.dd-HH.mm.ss.ffff");
@@ -78,7 +78,7 @@ namespace PropertyCalculator
                 {
                     // Fails if the storage changed after it was read, and the failure triggers a
                     // retry one second later.
-                    vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(MFNamedValueType.MFSystemWide, Constants.RelatedObjectUpdateNVSName, currentNVS, oldNVS);
+                    vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(MFNamedValueType.MFSystemTypedNVS, Constants.NVS_namespace_objectupdate, currentNVS, oldNVS);
                     break;
                 }
                 catch(Exception)

@@ -46,7 +46,7 @@ namespace PropertyCalculator
         /// <summary>
         /// The taskType argument is not used; the job name is chosen per call in LaunchTask.
         /// </summary>
-        public TaskLauncher(Vault vault, TaskManagerEx<PropertyCalculator.Configuration> taskManager, string queueId, string taskType)
+        public TaskLauncher(Vault vault, TaskManagerEx<PropertyCalculator.Configuration> taskManager = null, string queueId = null, string taskType = null)
         {
             this.vault = vault;
             this.taskManager = taskManager;
