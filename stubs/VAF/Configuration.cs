@@ -38,7 +38,7 @@ namespace MFiles.VAF.Configuration
                 case nameof(ObjectClass): ID = vault.ClassOperations.GetObjectClassIDByAlias(Alias); break;
                 case "ValueList": ID = vault.ValueListOperations.GetValueListIDByAlias(Alias); break;
                 case nameof(Workflow): ID = vault.WorkflowOperations.GetWorkflowIDByAlias(Alias); break;
-                case "State": ID = vault.WorkflowOperations.GetWorkflowStateIDByAlias(Alias); break;
+                case nameof(StateKind): ID = vault.WorkflowOperations.GetWorkflowStateIDByAlias(Alias); break;
                 default: ID = -1; break;
             }
         }
