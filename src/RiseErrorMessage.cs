@@ -84,23 +84,23 @@ namespace PropertyCalculator
                 return "";
             }
 
-            // Event Type
-            if (env.EventType == MFEventHandlerType.MFEventHandlerAfterDeleteObject)
+            // Event Type: the Before* events the handler is registered for; each Block flag governs its own operation
+            if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeDeleteObject)
             {
                 if (!error.BlockDelete)
                     return "";
             }
-            else if (env.EventType == MFEventHandlerType.MFEventHandlerAfterDestroyObject || env.EventType == MFEventHandlerType.MFEventHandlerAfterDestroyObjectVersion)
+            else if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeDestroyObject || env.EventType == MFEventHandlerType.MFEventHandlerBeforeDestroyObjectVersion)
             {
                 if (!error.BlockDestroy)
                     return "";
             }
-            else if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckInChangesFinalize || env.EventType == MFEventHandlerType.MFEventHandlerAfterSetProperties || env.EventType == MFEventHandlerType.MFEventHandlerAfterSetObjectPermissions)
+            else if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize || env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChanges || env.EventType == MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)
             {
                 if (!error.BlockModification)
                     return "";
             }
-            else if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckOut)
+            else if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckOut)
             {
                 if (!error.BlockCheckOut)
                     return "";

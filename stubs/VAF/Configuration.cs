@@ -36,7 +36,7 @@ namespace MFiles.VAF.Configuration
                 case nameof(PropertyDef): ID = vault.PropertyDefOperations.GetPropertyDefIDByAlias(Alias); break;
                 case nameof(ObjType): ID = vault.ObjectTypeOperations.GetObjectTypeIDByAlias(Alias); break;
                 case nameof(ObjectClass): ID = vault.ClassOperations.GetObjectClassIDByAlias(Alias); break;
-                case "ValueList": ID = vault.ValueListOperations.GetValueListIDByAlias(Alias); break;
+                case nameof(ValueListKind): ID = vault.ValueListOperations.GetValueListIDByAlias(Alias); break;
                 case nameof(Workflow): ID = vault.WorkflowOperations.GetWorkflowIDByAlias(Alias); break;
                 case "State": ID = vault.WorkflowOperations.GetWorkflowStateIDByAlias(Alias); break;
                 default: ID = -1; break;
