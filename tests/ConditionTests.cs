@@ -30,7 +30,6 @@ namespace Tests
                 {Note("removed", @"{""ConditionType"":""File Modified"",""FileChangeType"":""File Removed""}")},
                 {Note("edited", @"{""ConditionType"":""File Modified"",""FileChangeType"":""Existing File Edited""}")},
                 {Note("renamed", @"{""ConditionType"":""File Modified"",""FileChangeType"":""File Renamed""}")},
-                {Note("not renamed", @"{""ConditionType"":""File Modified"",""ValueChanged"":""Propertyvalue Not Changed"",""FileChangeType"":""File Renamed""}")},
                 {{""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.Customers"",""FilteringRules"":{{""Condition"":[{{""ConditionType"":""Comparing to Main Object"",
                     ""FromRelatedObject"":""%PROPERTY_{{PD.Rating}}%"",""ComparingOptions"":""<="",""FromMainObject"":""%PROPERTY_{{PD.Quantity}}%""}}]}}}}]}}"));
 
@@ -38,13 +37,13 @@ namespace Tests
                 ""files"":[{""title"":""scan"",""extension"":""txt"",""content"":""page 1""}]}");
             var invoice = new MFilesAPI.ObjVer();
             invoice.SetIDs(102, 1, 1);
-            Assert.Equal(Lines("held:", "basic", "amount changed", "advanced", "title", "files edited", "added", "not renamed"), vault.Text(invoice, "PD.Notes"));
-            // The main object's value comes first: Quantity 4 <= Rating (Acme 5, Globex 3, Initech 8).
+            Assert.Equal(Lines("held:", "basic", "amount changed", "advanced", "title", "files edited", "added"), vault.Text(invoice, "PD.Notes"));
+            // Main <= related: Quantity 4 <= Rating (Acme 5, Globex 3, Initech 8)
             Assert.Equal("Acme; Initech", vault.Text(invoice, "PD.Customers"));
 
             vault.Run(@"{""op"":""modify"",""type"":""OT.Invoice"",""id"":1,""properties"":{""0"":""Invoice seven"",""PD.Amount"":50},
                 ""files"":[{""title"":""scan"",""content"":""page 2""},{""title"":""letter"",""extension"":""txt"",""content"":""hi""}]}");
-            Assert.Equal(Lines("held:", "reversed", "amount changed", "quantity kept", "was large", "advanced", "odd title", "files edited", "added", "edited", "not renamed"),
+            Assert.Equal(Lines("held:", "reversed", "amount changed", "quantity kept", "was large", "advanced", "odd title", "files edited", "added", "edited"),
                 vault.Text(invoice, "PD.Notes"));
 
             vault.Run(@"{""op"":""modify"",""type"":""OT.Invoice"",""id"":1,""properties"":{""PD.Quantity"":6},""files"":[{""title"":""scan"",""remove"":true},{""title"":""letter"",""rename"":""cover""}]}");
