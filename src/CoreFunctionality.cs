@@ -460,8 +460,9 @@ namespace PropertyCalculator
                             if (s.SaveSubStringTo != null) {
                                 if (name != "")
                                     name += ", ";
+                                // A property that cannot be found is named as configured.
                                 var propertyDef = propertyDefCache.GetPropertyDef((int)s.SaveSubStringTo);
-                                name += propertyDef.Name;
+                                name += propertyDef?.Name ?? s.SaveSubStringTo.ToString();
                             }
                         }
                         if (name != "")

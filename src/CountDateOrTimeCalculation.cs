@@ -41,7 +41,14 @@ namespace PropertyCalculator
             else
             {
                 var baseProp = PropertyDefCache.GetPropertyDef(CalculatedProperty.CountDate.BaseDateOrTime);
-                if (baseProp.DataType != MFDataType.MFDatatypeDate
+                if (baseProp == null)
+                {
+                    yield return new ValidationFinding(
+                        ValidationFindingType.Error,
+                        "BaseDateOrTime",
+                        "BaseDateOrTime -property cannot be found from vault.");
+                }
+                else if (baseProp.DataType != MFDataType.MFDatatypeDate
                     && baseProp.DataType != MFDataType.MFDatatypeTime
                     && baseProp.DataType != MFDataType.MFDatatypeTimestamp)
                 {
@@ -60,7 +67,14 @@ namespace PropertyCalculator
                 else
                 {
                     var valueProp = PropertyDefCache.GetPropertyDef(CalculatedProperty.SetValueTo);
-                    if (valueProp.DataType != MFDataType.MFDatatypeDate
+                    if (valueProp == null)
+                    {
+                        yield return new ValidationFinding(
+                            ValidationFindingType.Error,
+                            "Property for Value",
+                            "Property for Value cannot be found from vault.");
+                    }
+                    else if (valueProp.DataType != MFDataType.MFDatatypeDate
                        && valueProp.DataType != MFDataType.MFDatatypeTime
                        && valueProp.DataType != MFDataType.MFDatatypeTimestamp)
                     {
@@ -250,7 +264,7 @@ namespace PropertyCalculator
                     "Property",
                     "Property cannot be empty when DataType = From Metadata.");
                 }
-                else if (PropertyDefCache.GetPropertyDef(dateOrTime.Property).DataType != MFDataType.MFDatatypeInteger)
+                else if (PropertyDefCache.GetPropertyDef(dateOrTime.Property)?.DataType != MFDataType.MFDatatypeInteger)
                 {
                     yield return new ValidationFinding(
                     ValidationFindingType.Error,

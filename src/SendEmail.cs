@@ -25,7 +25,7 @@ namespace PropertyCalculator
 
         public override IEnumerable<ValidationFinding> Validate()
         {
-            if (!email.AllowEmailSending)
+            if (email?.AllowEmailSending != true)
             {
                 yield return new ValidationFinding(ValidationFindingType.Error, "Cloud", SendEmailNotAllowedError);
             }
@@ -53,7 +53,7 @@ namespace PropertyCalculator
         {
             // Sending must be explicitly allowed; otherwise nothing is sent and the status
             // property is left unchanged.
-            if (!email.AllowEmailSending)
+            if (email?.AllowEmailSending != true)
             {
                 Logger.Error($"{SendEmailNotAllowedError}");
                 return;

@@ -76,9 +76,10 @@ namespace PropertyCalculator
                             string valueAsString = tpValue.DisplayValue;
                             string oldValue = "";
 
-                            // When the property exists, the new text goes on a new line after the
-                            // current text; when it is absent, it becomes the whole value.
-                            if (obj.GetProperty(this.SetValueTo) != null)
+                            // When the property has text, the new text goes on a new line after
+                            // it; when it is absent or empty (also after the clearing above), it
+                            // becomes the whole value.
+                            if (obj.HasValue(this.SetValueTo))
                             {
                                 oldValue = obj.GetPropertyText(this.SetValueTo) + Environment.NewLine;
                             }
