@@ -460,9 +460,8 @@ namespace PropertyCalculator
                             if (s.SaveSubStringTo != null) {
                                 if (name != "")
                                     name += ", ";
-                                // A property that cannot be found is named as configured.
                                 var propertyDef = propertyDefCache.GetPropertyDef((int)s.SaveSubStringTo);
-                                name += propertyDef?.Name ?? s.SaveSubStringTo.ToString();
+                                name += propertyDef.Name;
                             }
                         }
                         if (name != "")

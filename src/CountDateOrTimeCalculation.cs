@@ -41,14 +41,7 @@ namespace PropertyCalculator
             else
             {
                 var baseProp = PropertyDefCache.GetPropertyDef(CalculatedProperty.CountDate.BaseDateOrTime);
-                if (baseProp == null)
-                {
-                    yield return new ValidationFinding(
-                        ValidationFindingType.Error,
-                        "BaseDateOrTime",
-                        "BaseDateOrTime -property cannot be found from vault.");
-                }
-                else if (baseProp.DataType != MFDataType.MFDatatypeDate
+                if (baseProp.DataType != MFDataType.MFDatatypeDate
                     && baseProp.DataType != MFDataType.MFDatatypeTime
                     && baseProp.DataType != MFDataType.MFDatatypeTimestamp)
                 {
@@ -67,14 +60,7 @@ namespace PropertyCalculator
                 else
                 {
                     var valueProp = PropertyDefCache.GetPropertyDef(CalculatedProperty.SetValueTo);
-                    if (valueProp == null)
-                    {
-                        yield return new ValidationFinding(
-                            ValidationFindingType.Error,
-                            "Property for Value",
-                            "Property for Value cannot be found from vault.");
-                    }
-                    else if (valueProp.DataType != MFDataType.MFDatatypeDate
+                    if (valueProp.DataType != MFDataType.MFDatatypeDate
                        && valueProp.DataType != MFDataType.MFDatatypeTime
                        && valueProp.DataType != MFDataType.MFDatatypeTimestamp)
                     {
@@ -264,7 +250,7 @@ namespace PropertyCalculator
                     "Property",
                     "Property cannot be empty when DataType = From Metadata.");
                 }
-                else if (PropertyDefCache.GetPropertyDef(dateOrTime.Property)?.DataType != MFDataType.MFDatatypeInteger)
+                else if (PropertyDefCache.GetPropertyDef(dateOrTime.Property).DataType != MFDataType.MFDatatypeInteger)
                 {
                     yield return new ValidationFinding(
                     ValidationFindingType.Error,

@@ -31,15 +31,6 @@ namespace PropertyCalculator
                     "Property for Value cannot be empty.");
             }
 
-            if (dateConversion == null)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Error,
-                    "DateConversion",
-                    "Values inside Convert Date section are empty.");
-                yield break;
-            }
-
             {
                 // The flag is named as if it meant valid, but it becomes true only when the
                 // culture lookup throws, so true here means the language is invalid.

@@ -24,15 +24,12 @@ namespace PropertyCalculator
         public override IEnumerable<ValidationFinding> Validate()
         {
             if (this.CalculatedProperty.SetValueTo == null)
-            {
                 yield return new ValidationFinding(ValidationFindingType.Error, "Property for Value", "Value cannot be empty.");
-                yield break;
-            }
 
             // Starts from the classes allowed by the group filter and narrows them with each basic
             // condition, so only classes this rule can actually reach are checked.
             List<ObjectClass> finalClasses = new List<ObjectClass>();
-            finalClasses.AddRange(possibleClassesFromGroupFilter ?? Enumerable.Empty<ObjectClass>());
+            finalClasses.AddRange(possibleClassesFromGroupFilter);
 
             if (CalculatedProperty.Condition != null && CalculatedProperty.Condition.Count > 0)
             {

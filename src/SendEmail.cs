@@ -25,7 +25,7 @@ namespace PropertyCalculator
 
         public override IEnumerable<ValidationFinding> Validate()
         {
-            if (email?.AllowEmailSending != true)
+            if (!email.AllowEmailSending)
             {
                 yield return new ValidationFinding(ValidationFindingType.Error, "Cloud", SendEmailNotAllowedError);
             }
@@ -53,7 +53,7 @@ namespace PropertyCalculator
         {
             // Sending must be explicitly allowed; otherwise nothing is sent and the status
             // property is left unchanged.
-            if (email?.AllowEmailSending != true)
+            if (!email.AllowEmailSending)
             {
                 Logger.Error($"{SendEmailNotAllowedError}");
                 return;

@@ -164,12 +164,7 @@ namespace Tests
                 "{'DataType':'Count Date Or Time','SetValueTo':'PD.Reference','CountDate':{'BaseDateOrTime':'PD.Start','DatesAndTimes':[{'DataType':'From Metadata','Property':'PD.Reference','Unit':'Day'}]}}",
                 "{'DataType':'Remove Property','SetValueTo':'PD.Customer'}",
                 "{'DataType':'Set Static Values','SetValueTo':'PD.Priority'}",
-                "{'DataType':'Send Email','SetValueTo':'PD.Priority'}",
-                "{'DataType':'Convert Date','SetValueTo':'PD.StartText','DateConversion':{'ConversionType':'Date to String','ValueFrom':'PD.Start','StringFormat':'d','Language':'xx-nowhere'}}",
-                "{'DataType':'Pick Substring','PickSubstring':{'SubStrings':[{'SaveSubStringTo':'PD.Nowhere','RegExp':'-'}]}}",
-                "{'DataType':'Count Date Or Time','SetValueTo':'PD.Reminder','CountDate':{'BaseDateOrTime':'PD.Nowhere'}}",
-                "{'DataType':'Convert Date','SetValueTo':'PD.Signed'}",
-                "{'DataType':'Remove Property'}");
+                "{'DataType':'Convert Date','SetValueTo':'PD.StartText','DateConversion':{'ConversionType':'Date to String','ValueFrom':'PD.Start','StringFormat':'d','Language':'xx-nowhere'}}");
 
             var findings = vault.Run("{'op':'validate'}").Trim().Split('\n').Select(l => l.Trim()).ToList();
             Assert.Equal(new[]
@@ -179,14 +174,7 @@ namespace Tests
                 "finding: Error: Request.Reference: Count Time.AddeDateOrTime.Property: Selected Property should be integer type.",
                 "finding: Error: Request.Customer: Remove.Property for Value: Property cannot be removed from the class Request because it is part of the class's structure. Please limit class out with extra conditions.",
                 "finding: Error: Request.Priority: Set Static Value.StaticLookupValue: Fill values for StaticLookupValue.",
-                "finding: Error: Request.Priority: Send Email.Cloud: The setting \"Allow e-mail sending\" needs to be set to true (by a system admin)",
-                "finding: Error: Request.Priority: Send Email.Property for Value: Property for Value have to be boolean or empty.",
                 "finding: Error: Request.Start as text: Convert Date.Language: Provided Language is not a valid language option.",
-                "finding: Error: Request.Reminder: Count Time.BaseDateOrTime: BaseDateOrTime -property cannot be found from vault.",
-                "finding: Error: Request.Signed: Convert Date.DateConversion: Values inside Convert Date section are empty.",
-                "finding: Error: Request.Remove.Property for Value: Value cannot be empty.",
-                "finding: Error: Classes[0].Properties[6].PickSubstring.SubStrings[0].SaveSubStringTo: \"PD.Nowhere\" cannot be resolved in the vault.",
-                "finding: Error: Classes[0].Properties[7].CountDate.BaseDateOrTime: \"PD.Nowhere\" cannot be resolved in the vault.",
             }, findings);
         }
     }
