@@ -37,5 +37,23 @@ namespace Tests
             var other = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""ZED"",""PD.MinimumRating"":0}");
             Assert.Equal("", vault.Text(other.ObjVer, "PD.Description"));
         }
+
+        [Fact]
+        public void J5_FilterLookupValuesKeepsTheReferencedObjectsThatPassTheCondition()
+        {
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
+                {""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.KeyCustomers"",""FilteringRules"":{""LookUpValuesFrom"":""PD.Customers"",
+                 ""Condition"":[{""ConditionType"":""Comparing to Main Object"",""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%"",""ComparingOptions"":""<="",""FromRelatedObject"":""%PROPERTY_{PD.Rating}%""}]}},
+                {""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.ListedCustomers"",""FilteringRules"":{
+                 ""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Country"",""Operator"":""!="",""Value"":""SE""}]}}]}}]}"));
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[3,2,1],""PD.ListedCustomers"":[2,3],""PD.MinimumRating"":5}");
+            Assert.Equal("Initech; Acme", vault.Text(project.ObjVer, "PD.KeyCustomers"));
+            Assert.Equal("Initech", vault.Text(project.ObjVer, "PD.ListedCustomers"));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Customers"":[],""PD.ListedCustomers"":[1,2]}}}}");
+            Assert.True(vault.Value(project.ObjVer, "PD.KeyCustomers").IsNULL());
+            Assert.Equal("Acme", vault.Text(project.ObjVer, "PD.ListedCustomers"));
+        }
     }
 }
