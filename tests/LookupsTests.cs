@@ -55,5 +55,28 @@ namespace Tests
             Assert.True(vault.Value(project.ObjVer, "PD.KeyCustomers").IsNULL());
             Assert.Equal("Acme", vault.Text(project.ObjVer, "PD.ListedCustomers"));
         }
+
+        [Fact]
+        public void J6_OrderLookupValuesOrdersByTheExpandedTextAndKeepsTheFirst()
+        {
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
+                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.CustomersByName"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderBy"":""%PROPERTY_{PD.CustomerCode}%""}},
+                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.TopCustomers"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderType"":""Numerical"",""OrderBy"":""%PROPERTY_{PD.Rating}%"",""ReverseOrder"":true,""AmountOfLookups"":2}},
+                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.Customer"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderType"":""Numerical"",""OrderBy"":""%PROPERTY_{PD.Rating}%""}},
+                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.Countries"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Country"",""OrderType"":""Size""}}]}"));
+            var output = vault.Output.ToString();
+            Assert.Contains("finding: Warning: Project.Customer: Order.Number Of Lookups To Pick: Property for Value is single select, so only the first value after ordering is kept.", output);
+            Assert.Contains("finding: Error: Project.Countries: Order.Lookup values from: Lookup values from needs to link to objects and not to value list items.", output);
+            Assert.Contains("finding: Error: Project.Countries: Order.Order Type: Order Type should be Alphabetical or Numerical.", output);
+            Assert.Contains("finding: Error: Project.Countries: Order.Order By: Order By cannot be empty.", output);
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[3,1,2]}");
+            Assert.Equal("Acme; Globex; Initech", vault.Text(project.ObjVer, "PD.CustomersByName"));
+            Assert.Equal("Initech; Acme", vault.Text(project.ObjVer, "PD.TopCustomers"));
+            Assert.Equal("Globex", vault.Text(project.ObjVer, "PD.Customer"));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Customers"":[]}}}}");
+            Assert.True(vault.Value(project.ObjVer, "PD.TopCustomers").IsNULL());
+        }
     }
 }
