@@ -78,5 +78,24 @@ namespace Tests
             vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Customers"":[]}}}}");
             Assert.True(vault.Value(project.ObjVer, "PD.TopCustomers").IsNULL());
         }
+
+        [Fact]
+        public void J10_ValuesFromMSLUAccumulatesTheExpressionOfEachListedObjectThatPasses()
+        {
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
+                {""DataType"":""Values From MSLU"",""SetValueTo"":""PD.CustomerCodes"",""Expression"":""%PROPERTY_{PD.CustomerCode}% (%PROPERTY_{PD.Rating}%)"",
+                 ""ValuesFromMSLU"":{""MultiselectLookup"":""PD.Customers"",""ConditionsForListedObject"":[{""ConditionType"":""Comparing to Main Object"",
+                    ""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%"",""ComparingOptions"":""<="",""FromRelatedObject"":""%PROPERTY_{PD.Rating}%""}]}},
+                {""DataType"":""Values From MSLU"",""SetValueTo"":""PD.Countries"",""Expression"":""%PROPERTY_{PD.Country}%"",""KeepPreviousContent"":true,
+                 ""ValuesFromMSLU"":{""MultiselectLookup"":""PD.Customers""}}]}"));
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[3,2,1],""PD.MinimumRating"":4}");
+            Assert.Equal(Nl("INI-003 (8)\nACM-001 (5)"), vault.Text(project.ObjVer, "PD.CustomerCodes"));
+            Assert.Equal("Norway; Sweden; Finland", vault.Text(project.ObjVer, "PD.Countries"));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Customers"":[2],""PD.MinimumRating"":1}}}}");
+            Assert.Equal("GLX-002 (3)", vault.Text(project.ObjVer, "PD.CustomerCodes"));
+            Assert.Equal("Norway; Sweden; Finland", vault.Text(project.ObjVer, "PD.Countries"));
+        }
     }
 }
