@@ -100,7 +100,7 @@ namespace PropertyCalculator
             // was cleared above.
             if (versions.Count > 0)
             {
-                AddLookups(obj, SetValueTo, versions);
+                AddLookups(obj, SetValueTo, propertyDef.DataType, versions);
             }
         }
 
@@ -154,9 +154,11 @@ namespace PropertyCalculator
             return conditions.CrossProduct();
         }
 
-        private static void AddLookups(ObjVerEx obj, MFIdentifier setValueTo, List<ObjectVersion> versions)
+        private static void AddLookups(ObjVerEx obj, MFIdentifier setValueTo, MFDataType dataType, List<ObjectVersion> versions)
         {
-            PropertyValue propLookups = obj.GetProperty(setValueTo);
+            // With KeepPreviousContent the target may not be on the object yet; it starts empty
+            // then.
+            PropertyValue propLookups = obj.GetProperty(setValueTo) ?? new PropertyValue() { PropertyDef = setValueTo.ID };
             Lookups lookups = propLookups.Value.GetValueAsLookups();
             foreach (ObjectVersion ov in versions)
             {
@@ -172,7 +174,14 @@ namespace PropertyCalculator
                     lookups.Add(-1, lu);
                 }
             }
-            propLookups.Value.SetValue(propLookups.Value.DataType, lookups);
+            // A single-select lookup holds one value: the kept one, or else the first found.
+            if (dataType == MFDataType.MFDatatypeLookup && lookups.Count > 1)
+            {
+                Lookups first = new Lookups();
+                first.Add(-1, lookups[1]);
+                lookups = first;
+            }
+            propLookups.Value.SetValue(dataType, lookups);
             obj.SetProperty(propLookups);
         }
     }

@@ -97,5 +97,39 @@ namespace Tests
             Assert.Equal("GLX-002 (3)", vault.Text(project.ObjVer, "PD.CustomerCodes"));
             Assert.Equal("Norway; Sweden; Finland", vault.Text(project.ObjVer, "PD.Countries"));
         }
+
+        [Fact]
+        public void J8_SearchObjectsAddsTheFoundObjectsOfTheTargetsType()
+        {
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
+                {""DataType"":""Search Objects"",""SetValueTo"":""PD.LocalCustomers"",""SearchObjects"":{""PropertyConditions"":[
+                    {""SetValueTo"":""PD.Country"",""ValueType"":""Dynamic"",""Value"":""%PROPERTY_{PD.Country}%""}]}},
+                {""DataType"":""Search Objects"",""SetValueTo"":""PD.ListedCustomers"",""SearchObjects"":{""KeepPreviousContent"":true,""PropertyConditions"":[
+                    {""SetValueTo"":""PD.CustomerCode"",""Value"":""%PROPERTY_{PD.WantedCodes}%"",""SplitIntoMultipleValues"":true,""Delimiter"":"";""}]}},
+                {""DataType"":""Search Objects"",""SetValueTo"":""PD.OpenTasks"",""SearchObjects"":{""MaxNumberOfResults"":2,""PropertyConditions"":[
+                    {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""},
+                    {""SetValueTo"":""PD.Done"",""ValueType"":""Constant"",""StaticValue"":{""TypedValue"":{""DataType"":""Boolean"",""Value"":false}}}]}},
+                {""DataType"":""Search Objects"",""SetValueTo"":""PD.Tasks"",""SearchObjects"":{""IncludeDeletedObjects"":true,""PropertyConditions"":[
+                    {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}]}}]}"));
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Country"":""SE"",""PD.WantedCodes"":""INI-003;ACM-001;XXX""}");
+            Assert.Equal("Globex", vault.Text(project.ObjVer, "PD.LocalCustomers"));
+            Assert.Equal("Initech; Acme", vault.Text(project.ObjVer, "PD.ListedCustomers"));
+            Assert.True(vault.Value(project.ObjVer, "PD.OpenTasks").IsNULL());
+
+            var id = project.ObjVer.ID;
+            var tasks = new[] { "A", "B", "C" }.Select(t => vault.Create("OT.Task", "CL.Task", $@"{{""0"":""{t}"",""PD.Project"":{id},""PD.Done"":false}}")).ToList();
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{id},""properties"":{{""PD.Country"":""FI"",""PD.WantedCodes"":""GLX-002;INI-003""}}}}");
+            Assert.Equal("Acme", vault.Text(project.ObjVer, "PD.LocalCustomers"));
+            Assert.Equal("Initech; Acme; Globex", vault.Text(project.ObjVer, "PD.ListedCustomers"));
+            Assert.Equal("A; B", vault.Text(project.ObjVer, "PD.OpenTasks"));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Task"",""id"":{tasks[0].ObjVer.ID},""properties"":{{""PD.Done"":true}}}}");
+            vault.Run($@"{{""op"":""delete"",""type"":""OT.Task"",""id"":{tasks[1].ObjVer.ID}}}");
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{id},""properties"":{{""PD.Country"":""NO""}}}}");
+            Assert.Equal("Initech", vault.Text(project.ObjVer, "PD.LocalCustomers"));
+            Assert.Equal("C", vault.Text(project.ObjVer, "PD.OpenTasks"));
+            Assert.Equal("A; B; C", vault.Text(project.ObjVer, "PD.Tasks"));
+        }
     }
 }
