@@ -543,7 +543,8 @@ namespace PropertyCalculator
                     break;
                 case "File Operation":
                     name = "File Operation: ";
-                    if (prop.FileOperation.OperationType == FileOperationType.PrefixPostfix) {
+                    // A rule without its settings section is named, and validation reports it.
+                    if (prop.FileOperation?.OperationType == FileOperationType.PrefixPostfix) {
                         name += "Prefix / Postfix";
                     }
                     break;

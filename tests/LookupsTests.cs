@@ -8,6 +8,23 @@ namespace Tests
     {
         private static string Nl(string text) => text.Replace("\n", System.Environment.NewLine);
 
+        /// <summary>Creates a project document with the files (title.extension: content) as the host's create does; returns its ID.</summary>
+        private static int CreateDocument(TestVault vault, string properties, params string[] files)
+        {
+            var output = vault.Run($@"{{""op"":""create"",""type"":""OT.ProjectDocument"",""class"":""CL.ProjectDocument"",""properties"":{properties},""files"":[{string.Join(",",
+                files.Select(f => $@"{{""title"":""{f.Split(':')[0].Split('.')[0]}"",""extension"":""{f.Split(':')[0].Split('.')[1]}"",""content"":""{f.Split(':')[1].Trim()}""}}"))}]}}");
+            return int.Parse(output.Split('-', ' ')[2]);
+        }
+
+        /// <summary>The files of the object's latest version as "title.extension: content", in their order.</summary>
+        private static string Files(TestVault vault, int type, int id)
+        {
+            var objID = new MFilesAPI.ObjID();
+            objID.SetIDs(type, id);
+            var info = vault.Vault.ObjectOperations.GetLatestObjectVersionAndProperties(objID, true);
+            return string.Join(", ", info.Files.Select(f => $"{f.Title}.{f.Extension}: {System.Text.Encoding.UTF8.GetString(vault.Vault.ObjectFileOperations.DownloadFile(f))}"));
+        }
+
         [Fact]
         public void J13_GroupingLevelRunsItsNestedRulesInOrderWhereTheirConditionsHold()
         {
@@ -130,6 +147,24 @@ namespace Tests
             Assert.Equal("Initech", vault.Text(project.ObjVer, "PD.LocalCustomers"));
             Assert.Equal("C", vault.Text(project.ObjVer, "PD.OpenTasks"));
             Assert.Equal("A; B; C", vault.Text(project.ObjVer, "PD.Tasks"));
+        }
+
+        [Fact]
+        public void J17_FileOperationAddsTheExpandedPrefixAndPostfixToFileTitles()
+        {
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[
+                {""DataType"":""File Operation"",""FileOperation"":{""Prefix"":""%PROPERTY_{PD.Project}.PROPERTY_{PD.ProjectCode}%-"",""Postfix"":""_draft""}},
+                {""DataType"":""File Operation"",""FileOperation"":{""Prefix"":""#"",""AlwaysAddPrefixAndPostfix"":true},
+                 ""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Description"",""Value"":""stamp""}]}}]},
+                {""DataType"":""File Operation""}]}"));
+            Assert.Contains("finding: Error: Project document.File Operation: .File Operation: Section needs to be filled.", vault.Output.ToString());
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""0"":""Apollo"",""PD.ProjectCode"":""APO""}");
+            var document = CreateDocument(vault, $@"{{""0"":""Plan"",""PD.Project"":{project.ObjVer.ID}}}", "Plan.txt: scope", "APO-Budget_draft.csv: costs");
+            Assert.Equal("APO-Plan_draft.txt: scope, APO-Budget_draft.csv: costs", Files(vault, 152, document));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.ProjectDocument"",""id"":{document},""properties"":{{""PD.Description"":""stamp""}},""files"":[{{""title"":""Risks"",""extension"":""txt"",""content"":""none""}}]}}");
+            Assert.Equal("#APO-Plan_draft.txt: scope, #APO-Budget_draft.csv: costs, #APO-Risks_draft.txt: none", Files(vault, 152, document));
         }
     }
 }
