@@ -166,5 +166,38 @@ namespace Tests
             vault.Run($@"{{""op"":""modify"",""type"":""OT.ProjectDocument"",""id"":{document},""properties"":{{""PD.Description"":""stamp""}},""files"":[{{""title"":""Risks"",""extension"":""txt"",""content"":""none""}}]}}");
             Assert.Equal("#APO-Plan_draft.txt: scope, #APO-Budget_draft.csv: costs, #APO-Risks_draft.txt: none", Files(vault, 152, document));
         }
+
+        [Fact]
+        public void J16_HistoryCopiesValuesAndFilesFromMatchingPreviousVersions()
+        {
+            const string approved = @"""ConditionsForSourceVersion"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""39"",""Value"":""WFS.Approved""}]}}]";
+            const string rollback = @"""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Rollback"",""Value"":true}]}}]";
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[
+                {""DataType"":""History"","+rollback+@",""History"":{"+approved+@",""ReplaceFiles"":true,""SourceVersionReference"":""PD.ApprovedVersion"",""ErrorText"":""No approved version."",
+                 ""PropertyMappings"":[{""SourceProperty"":""%PROPERTY_{PD.Description}%"",""TargetProperty"":""PD.Description""},{""SourceProperty"":""%PROPERTY_{PD.Amount}%"",""TargetProperty"":""PD.Quantity""}]}},
+                {""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Rollback"","+rollback+@"},
+                {""DataType"":""History"",""History"":{"+approved+@",""CopyFromAllMatchingVersions"":true,""SourceVersionReference"":""PD.ApprovedVersions"",""ThrowException"":false,
+                 ""PropertyMappings"":[{""SourceProperty"":""%PROPERTY_{PD.Description}%"",""TargetProperty"":""PD.ApprovalHistory""}]}}]}"));
+
+            var document = CreateDocument(vault, @"{""0"":""Plan"",""PD.Description"":""one"",""PD.Amount"":10}", "Plan.txt: v1");
+            string Modify(string properties, string content) => vault.Run($@"{{""op"":""modify"",""type"":""OT.ProjectDocument"",""id"":{document},""properties"":{properties},""files"":[{{""title"":""Plan"",""content"":""{content}""}}]}}");
+            Modify(@"{""PD.Description"":""two"",""PD.Amount"":20,""38"":""WF.Approval"",""39"":""WFS.Approved""}", "v2");
+            Modify(@"{""PD.Description"":""three"",""PD.Amount"":30.0}", "v3");
+            Modify(@"{""PD.Description"":""four"",""PD.Amount"":40,""39"":""WFS.Draft""}", "v4");
+            var objVer = new MFilesAPI.ObjVer();
+            objVer.SetIDs(152, document, -1);
+            Assert.Equal(Nl("two\nthree"), vault.Text(objVer, "PD.ApprovalHistory"));
+            Assert.Equal(Nl("3\n2\n"), vault.Text(objVer, "PD.ApprovedVersions"));
+            Assert.Equal("", vault.Text(objVer, "PD.Quantity"));
+
+            Assert.Equal("modified: 152-" + document + " version 5" + System.Environment.NewLine, vault.Run($@"{{""op"":""modify"",""type"":""OT.ProjectDocument"",""id"":{document},""properties"":{{""PD.Rollback"":true}}}}"));
+            Assert.Equal("three", vault.Text(objVer, "PD.Description"));
+            Assert.Equal(30, vault.Value(objVer, "PD.Quantity").Value);
+            Assert.Equal("Plan.txt: v3", Files(vault, 152, document));
+            Assert.Equal(3, vault.Value(objVer, "PD.ApprovedVersion").GetValueAsLookup().Version);
+            Assert.True(vault.Value(objVer, "PD.Rollback").IsNULL());
+
+            Assert.StartsWith("blocked: No approved version.", vault.Run(@"{""op"":""create"",""type"":""OT.ProjectDocument"",""class"":""CL.ProjectDocument"",""properties"":{""0"":""Loose"",""PD.Rollback"":true}}"));
+        }
     }
 }
