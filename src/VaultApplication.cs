@@ -223,6 +223,16 @@ namespace PropertyCalculator
                     }
                 }
 
+                if (cocc.PropertiesToBeRemoved != null
+                    && cocc.PropertiesToBeRemoved.Count > 0)
+                {
+                    foreach (MFIdentifier propertyToBeRemoved in cocc.PropertiesToBeRemoved)
+                    {
+                        propertyToBeRemoved.Resolve(job.Vault, typeof(PropertyDef));
+                        logger?.Debug($"CreateObjectsCalculationConfig PropertiesToBeRemoved ({propertyToBeRemoved.Alias}) succesfully resolved. ");
+                    }
+                }
+
                 // This launcher targets the CreateObjectsBO task, so any further creations from
                 // this calculation are queued on the same processor.
                 TaskLauncher taskLauncher = new TaskLauncher(PermanentVault, TaskManager, QueueId, CreateObjectsBO);

@@ -199,5 +199,60 @@ namespace Tests
 
             Assert.StartsWith("blocked: No approved version.", vault.Run(@"{""op"":""create"",""type"":""OT.ProjectDocument"",""class"":""CL.ProjectDocument"",""properties"":{""0"":""Loose"",""PD.Rollback"":true}}"));
         }
+
+        [Fact]
+        public void J14_CreateObjectCreatesNewObjectsCopiesAndBackgroundObjects()
+        {
+            const string taskClass = @"{""SetValueTo"":""100"",""ValueType"":""Constant"",""StaticValue"":{""TypedValue"":{""DataType"":""Lookup"",""ValueList"":""1"",""Value"":""CL.Task""}}}";
+            const string pointToProject = @"{""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}";
+            const string whenDone = @"""Condition"":[{""ConditionType"":""Changed Propertyvalues"",""PropertyValues"":[""PD.Done""]},{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Done"",""Value"":true}]}}]";
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
+                {""DataType"":""Create Object"",""SetValueTo"":""PD.Tasks"",""KeepPreviousContent"":true,""CreateObject"":{""ObjectType"":""OT.Task"",
+                 ""SeparateObjectForEachValueCombination"":true,""ValueCombinationsForSeparateObjects"":[
+                    {""PropertyValuesFrom"":""PD.Customers"",""PropertyValueTo"":""PD.Customer""},{""PropertyValuesFrom"":""PD.Countries"",""PropertyValueTo"":""PD.Country""}],
+                 ""CreateOnlyIfDoesNotExist"":true,""ConditionsForDuplicateDetection"":[" + pointToProject + @"],
+                 ""OtherPropertyValues"":[" + taskClass + @",{""SetValueTo"":""0"",""Value"":""Visit for %PROPERTY_{PD.ProjectCode}%""}]}},
+                {""DataType"":""Create Object"",""SetValueTo"":""PD.Plan"",""CreateObject"":{""CreateAsCopy"":true,""SourceObject"":""{7E1B2C3D-0150-4A5B-8C9D-0E1F2A3B4C5D}"",
+                 ""PropertiesToBeRemoved"":[""PD.Description""],""AppendTextToFileNames"":"" - %PROPERTY_{PD.ProjectCode}%"",
+                 ""CreateOnlyIfDoesNotExist"":true,""ConditionsForDuplicateDetection"":[" + pointToProject + @"]}},
+                {""DataType"":""Create Object""," + whenDone + @",""CreateObject"":{""CreateAsCopy"":true,""CreateInBackground"":true,""SourceObject"":""%PROPERTY_{PD.Plan}%"",
+                 ""PropertiesToBeRemoved"":[""PD.Project""],""AppendTextToFileNames"":"" (final)""}},
+                {""DataType"":""Create Object""," + whenDone + @",""CreateObject"":{""ObjectType"":""OT.Task"",""CreateInBackground"":true,
+                 ""OtherPropertyValues"":[" + taskClass + @"," + pointToProject + @",{""SetValueTo"":""0"",""Value"":""Close-out: %PROPERTY_0%""}]}}]}"));
+            Assert.DoesNotContain("finding:", vault.Output.ToString());
+
+            var project = vault.Create("OT.Project", "CL.Project", @"{""0"":""Apollo"",""PD.ProjectCode"":""APO"",""PD.Customers"":[1,2],""PD.Countries"":[""FI"",""SE""]}");
+            string Tasks() => string.Join(", ", vault.Value(project.ObjVer, "PD.Tasks").GetValueAsLookups().Select(l =>
+            {
+                var task = new MFilesAPI.ObjVer();
+                task.SetIDs(151, l.Item, -1);
+                return $"{vault.Text(task, "0")}/{vault.Text(task, "PD.Customer")}/{vault.Text(task, "PD.Country")}";
+            }));
+            Assert.Equal("Visit for APO/Acme/Finland, Visit for APO/Globex/Finland, Visit for APO/Acme/Sweden, Visit for APO/Globex/Sweden", Tasks());
+
+            var plan = vault.Value(project.ObjVer, "PD.Plan").GetValueAsLookup();
+            var planVer = plan.ToObjVer();
+            Assert.Equal("Plan template", vault.Text(planVer, "0"));
+            Assert.Equal("Apollo", vault.Text(planVer, "PD.Project"));
+            Assert.Equal("", vault.Text(planVer, "PD.Description"));
+            Assert.Equal("", vault.Text(planVer, "37"));
+            Assert.Equal("Plan - APO.txt: 1. Scope 2. Schedule, Budget - APO.csv: item;cost", Files(vault, 152, plan.Item));
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Customers"":[1,2,3],""PD.Countries"":[""FI""]}}}}");
+            Assert.Equal("Visit for APO/Acme/Finland, Visit for APO/Globex/Finland, Visit for APO/Acme/Sweden, Visit for APO/Globex/Sweden, Visit for APO/Initech/Finland", Tasks());
+            Assert.Equal(plan.Item, vault.Value(project.ObjVer, "PD.Plan").GetValueAsLookup().Item);
+
+            vault.Run($@"{{""op"":""modify"",""type"":""OT.Project"",""id"":{project.ObjVer.ID},""properties"":{{""PD.Done"":true}}}}");
+            Assert.Equal("tasks run: 2" + System.Environment.NewLine, vault.Run(@"{""op"":""run-tasks""}"));
+            var finalVer = new MFilesAPI.ObjVer();
+            finalVer.SetIDs(152, plan.Item + 1, -1);
+            Assert.Equal("Plan - APO (final).txt: 1. Scope 2. Schedule, Budget - APO (final).csv: item;cost", Files(vault, 152, plan.Item + 1));
+            Assert.Equal("", vault.Text(finalVer, "PD.Project"));
+            var closeOut = new MFilesAPI.ObjVer();
+            closeOut.SetIDs(151, 6, -1);
+            Assert.Equal("Close-out: Apollo", vault.Text(closeOut, "0"));
+            Assert.Equal("Apollo", vault.Text(closeOut, "PD.Project"));
+            Assert.Equal("Task", vault.Text(closeOut, "100"));
+        }
     }
 }
