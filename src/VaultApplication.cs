@@ -223,6 +223,8 @@ namespace PropertyCalculator
                     }
                 }
 
+                cocc.PropertiesToBeRemoved?.ForEach(p => p.Resolve(job.Vault, typeof(PropertyDef)));
+
                 // This launcher targets the CreateObjectsBO task, so any further creations from
                 // this calculation are queued on the same processor.
                 TaskLauncher taskLauncher = new TaskLauncher(PermanentVault, TaskManager, QueueId, CreateObjectsBO);
