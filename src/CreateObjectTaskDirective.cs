@@ -1,19 +1,16 @@
-using System;
-using MFiles.VAF;
-using MFiles.VAF.AppTasks;
 using MFilesAPI;
 using System.Runtime.Serialization;
-using MFiles.VAF.Common;
 using Newtonsoft.Json;
 
 namespace PropertyCalculator
 {
     /// <summary>
-    /// Task directive for creating objects in the background from a given object
+    /// Task directive for creating objects in the background from a given object: the object as
+    /// in UpdateObjectTaskDirective, and the settings.
     /// </summary>
     [DataContract]
     public class CreateObjectTaskDirective
-        : TaskDirective
+        : UpdateObjectTaskDirective
     {
         /// <summary>
         /// An empty constructor for serialization.
@@ -28,28 +25,10 @@ namespace PropertyCalculator
         /// them when it runs.
         /// </summary>
         public CreateObjectTaskDirective(ObjID objID, CreateObjectsCalculationConfig confs)
-            : this()
+            : base(objID)
         {
-            if (objID == null)
-                throw new ArgumentNullException(nameof(objID));
-            this.ObjectID = objID.ID;
-            this.ObjectTypeID = objID.Type;
             this.Confs = JsonConvert.SerializeObject(confs);
         }
-
-        /// <summary>
-        /// Gets or sets the ID of the object the objects are created from.
-        /// </summary>
-        [DataMember]
-        public int ObjectID
-        { get; set; }
-
-        /// <summary>
-        /// Gets or sets the type of the object the objects are created from.
-        /// </summary>
-        [DataMember]
-        public int ObjectTypeID
-        { get; set; }
 
         /// <summary>
         /// Gets or sets the Create Object settings serialized as JSON.
@@ -57,20 +36,6 @@ namespace PropertyCalculator
         [DataMember]
         public string Confs
         { get; set; }
-
-        /// <summary>
-        /// Returns false for a negative type or a zero ID, as UpdateObjectTaskDirective does.
-        /// </summary>
-        public bool TryGetObjID(out ObjID objID)
-        {
-            objID = new MFilesAPI.ObjID();
-            if (this.ObjectTypeID < 0)
-                return false;
-            else if (this.ObjectID == 0)
-                return false;
-            objID.SetIDs(ObjectTypeID, ObjectID);
-            return true;
-        }
 
         /// <summary>
         /// Deserializes the settings; null when none were stored.

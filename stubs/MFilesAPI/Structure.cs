@@ -63,9 +63,7 @@ namespace MFilesAPI
         public string Extension { get; set; }
         public string FileGUID { get; set; }
         public DateTime ChangeTimeUtc { get; set; }
-        public long LogicalSize => Content?.Length ?? 0;
         public FileVer FileVer => new FileVer { ID = ID, Version = Version };
-        public string GetNameForFileSystem() => Extension == "" ? Title : Title + "." + Extension;
         internal byte[] Content { get; set; }
         internal ObjectFile Clone() => (ObjectFile)MemberwiseClone();
         public Stream OpenRead(Vault vault) => new MemoryStream(Content ?? new byte[0], false);
@@ -88,7 +86,6 @@ namespace MFilesAPI
         public bool Deleted { get; set; }
         public int Class { get; set; }
         public DateTime LastModifiedUtc { get; set; }
-        public string ObjectGUID { get; set; }
     }
 
     public class SessionInfo
@@ -120,12 +117,7 @@ namespace MFilesAPI
         public MFConditionType ConditionType { get; set; } = MFConditionType.MFConditionTypeEqual;
         public Expression Expression { get; set; } = new Expression();
         public TypedValue TypedValue { get; set; } = new TypedValue();
-        public void Set(Expression expression, MFConditionType conditionType, TypedValue typedValue)
-        {
-            Expression = expression; ConditionType = conditionType; TypedValue = typedValue;
-        }
     }
-    public class SearchConditionClass : SearchCondition { }
 
     public class SearchConditions : ComCollection<SearchCondition>
     {

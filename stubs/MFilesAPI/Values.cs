@@ -59,7 +59,6 @@ namespace MFilesAPI
 
         public void SetValueToLookup(Lookup lookup) { var l = new Lookups(); l.Add(-1, lookup); SetValue(MFDataType.MFDatatypeLookup, l); }
         public void SetValueToMultiSelectLookup(Lookups lookups) => SetValue(MFDataType.MFDatatypeMultiSelectLookup, lookups);
-        public void SetValueToNULL(MFDataType dataType) => SetValue(dataType, null);
 
         public bool IsNULL() => Value == null || (Value is Lookups l && l.Count == 0) || (Value is string s && s == "");
 
@@ -153,9 +152,7 @@ namespace MFilesAPI
         public PropertyValue Clone() => new PropertyValue { PropertyDef = PropertyDef, TypedValue = TypedValue.Clone() };
         public bool IsEqual(PropertyValue other, EqualityCompareOptions options) =>
             other != null && PropertyDef == other.PropertyDef && TypedValue.IsEqual(other.TypedValue);
-        public string GetValueAsLocalizedText() => TypedValue.DisplayValue;
     }
-    public class PropertyValueClass : PropertyValue { }
 
     public class PropertyValues : ComCollection<PropertyValue>
     {
@@ -171,7 +168,6 @@ namespace MFilesAPI
         }
         internal void RemoveProperty(int propertyDef) => items.RemoveAll(p => p.PropertyDef == propertyDef);
     }
-    public class PropertyValuesClass : PropertyValues { }
 
     public class ObjID
     {
@@ -188,7 +184,6 @@ namespace MFilesAPI
         public int Version { get; set; }
         public ObjID ObjID { get { var o = new ObjID(); o.SetIDs(Type, ID); return o; } }
         public void SetIDs(int objType, int id, int version) { Type = objType; ID = id; Version = version; }
-        public void SetObjIDAndVersion(ObjID objID, int version) => SetIDs(objID.Type, objID.ID, version);
         public ObjVer Clone() { var v = new ObjVer(); v.SetIDs(Type, ID, Version); return v; }
         public override string ToString() => $"{Type}-{ID}-{Version}";
     }

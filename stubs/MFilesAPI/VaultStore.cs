@@ -145,8 +145,7 @@ namespace MFilesAPI
                 SingleFile = v.Props.SearchForProperty(22)?.TypedValue.Value as bool? ?? false,
                 ObjectCheckedOut = o.CheckedOut, Deleted = o.Deleted,
                 Class = v.Props.SearchForProperty(100)?.TypedValue.GetValueAsLookup()?.Item ?? -1,
-                LastModifiedUtc = v.Props.SearchForProperty(21)?.TypedValue.Value as DateTime? ?? DateTime.MinValue,
-                ObjectGUID = o.Guid
+                LastModifiedUtc = v.Props.SearchForProperty(21)?.TypedValue.Value as DateTime? ?? DateTime.MinValue
             };
         }
 

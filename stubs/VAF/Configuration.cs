@@ -100,7 +100,6 @@ namespace MFiles.VAF.Configuration
     public class SecurityAttribute : Attribute
     {
         public object ChangeBy { get; set; }
-        public object ViewBy { get; set; }
         public enum UserLevel { SysAdmin, SuperUser, VaultStructure }
     }
     public class Security
@@ -108,7 +107,7 @@ namespace MFiles.VAF.Configuration
         public enum UserLevel { SysAdmin, SuperUser, VaultStructure }
     }
 
-    public enum TypedValueSettingMode { Simple, MultiLine, Value, SetTo = Value, ByValue = Value, Placeholder }
+    public enum TypedValueSettingMode { Simple, MultiLine, Value, SetTo = Value, ByValue = Value }
 
     public class ValueSetterAttribute : Attribute
     {
@@ -155,7 +154,7 @@ namespace MFiles.VAF.Configuration
         }
     }
 
-    public enum ValidationFindingType { Error, Warning, Suggestion, MissingData, ConfigurationFault, Hint }
+    public enum ValidationFindingType { Error, Warning, Suggestion, MissingData, ConfigurationFault }
 
     public class ValidationFinding
     {
@@ -172,7 +171,6 @@ namespace MFiles.VAF.Configuration
     public class NewtonsoftJsonConvert
     {
         public string Serialize(object value) => JsonConvert.SerializeObject(value, Formatting.Indented);
-        public T Deserialize<T>(string json) => JsonConvert.DeserializeObject<T>(json);
     }
 
     /// <summary>Resolves every identifier of a configuration by the kind its member's attribute names.</summary>
@@ -295,10 +293,8 @@ namespace MFiles.VAF.Configuration.Logging
     {
         void Debug(string message, params object[] args);
         void Info(string message, params object[] args);
-        void Warn(string message, params object[] args);
         void Error(string message, params object[] args);
         void Error(Exception exception, string message, params object[] args);
-        void Fatal(Exception exception, string message, params object[] args);
     }
 
     /// <summary>Logging: one line a call on stderr (level, source, message, exception message), also kept in Lines.</summary>
@@ -306,7 +302,6 @@ namespace MFiles.VAF.Configuration.Logging
     {
         public static List<string> Lines { get; } = new List<string>();
         public static ILogger GetLogger(Type source) => new Logger(source.Name);
-        public static ILogger GetLogger<T>() => GetLogger(typeof(T));
 
         private class Logger : ILogger
         {
@@ -321,10 +316,8 @@ namespace MFiles.VAF.Configuration.Logging
             }
             public void Debug(string message, params object[] args) => Write("DEBUG", null, message, args);
             public void Info(string message, params object[] args) => Write("INFO", null, message, args);
-            public void Warn(string message, params object[] args) => Write("WARN", null, message, args);
             public void Error(string message, params object[] args) => Write("ERROR", null, message, args);
             public void Error(Exception exception, string message, params object[] args) => Write("ERROR", exception, message, args);
-            public void Fatal(Exception exception, string message, params object[] args) => Write("FATAL", exception, message, args);
         }
     }
 }
