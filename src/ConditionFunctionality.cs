@@ -251,8 +251,8 @@ namespace PropertyCalculator
                             if (cond.FileChangeType == null)
                                 return false;
 
-                            // Each file-change case returns immediately, so any conditions listed
-                            // after a "File Modified" one are never evaluated.
+                            // A file-change case that fails returns false; one that holds goes on
+                            // to the next condition.
                             ObjVerChanges objChanges = new ObjVerChanges(obj);
                             switch (cond.FileChangeType)
                             {
@@ -260,38 +260,33 @@ namespace PropertyCalculator
                                     bool editedFilesChanges = objChanges.HaveFilesChanged();
                                     // Any value other than the exact "Propertyvalue Not Changed"
                                     // string means the files are required to have changed.
-                                    if (cond.ValueChanged == "Propertyvalue Not Changed")
-                                        return !editedFilesChanges;
-                                    else
-                                        return editedFilesChanges;
+                                    if (editedFilesChanges == (cond.ValueChanged == "Propertyvalue Not Changed"))
+                                        return false;
+                                    break;
 
                                 case "File Added":
                                     bool addedFilesChanges = objChanges.HaveFilesBeenAdded();
-                                    if (cond.ValueChanged == "Propertyvalue Not Changed")
-                                        return !addedFilesChanges;
-                                    else
-                                        return addedFilesChanges;
+                                    if (addedFilesChanges == (cond.ValueChanged == "Propertyvalue Not Changed"))
+                                        return false;
+                                    break;
 
                                 case "File Removed":
                                     bool removedFilesChanges = objChanges.HaveFilesBeenRemoved();
-                                    if (cond.ValueChanged == "Propertyvalue Not Changed")
-                                        return !removedFilesChanges;
-                                    else
-                                        return removedFilesChanges;
+                                    if (removedFilesChanges == (cond.ValueChanged == "Propertyvalue Not Changed"))
+                                        return false;
+                                    break;
 
                                 case "Existing File Edited":
                                     bool filesChanges = objChanges.HaveExistingFilesChanged();
-                                    if (cond.ValueChanged == "Propertyvalue Not Changed")
-                                        return !filesChanges;
-                                    else
-                                        return filesChanges;
+                                    if (filesChanges == (cond.ValueChanged == "Propertyvalue Not Changed"))
+                                        return false;
+                                    break;
 
                                 case "File Renamed":
                                     bool renamedFiles = objChanges.HaveFilesBeenRenamed();
-                                    if (cond.ValueChanged == "Propertyvalue Not Changed")
-                                        return !renamedFiles;
-                                    else
-                                        return renamedFiles;
+                                    if (renamedFiles == (cond.ValueChanged == "Propertyvalue Not Changed"))
+                                        return false;
+                                    break;
 
                                 // An unknown file change type falls through and does not decide
                                 // the result.

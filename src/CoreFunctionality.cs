@@ -543,7 +543,7 @@ namespace PropertyCalculator
                     break;
                 case "File Operation":
                     name = "File Operation: ";
-                    if (prop.FileOperation.OperationType == FileOperationType.PrefixPostfix) {
+                    if (prop.FileOperation != null && prop.FileOperation.OperationType == FileOperationType.PrefixPostfix) {
                         name += "Prefix / Postfix";
                     }
                     break;

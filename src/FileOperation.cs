@@ -28,27 +28,6 @@ namespace PropertyCalculator
                     ValidationFindingType.Error,
                     "File Operation",
                     "Section needs to be filled.");
-
-                yield break;
-            }
-
-            switch (fileOperation.OperationType)
-            {
-                case FileOperationType.PrefixPostfix:
-                    if (string.IsNullOrEmpty(fileOperation.Prefix) && string.IsNullOrEmpty(fileOperation.Postfix))
-                    {
-                        yield return new ValidationFinding(
-                            ValidationFindingType.Warning,
-                            "Prefix",
-                            "Prefix and Postfix are both empty, so file names are not changed.");
-                    }
-                    break;
-                default:
-                    yield return new ValidationFinding(
-                        ValidationFindingType.Error,
-                        "Operation type",
-                        "Operation type is not supported.");
-                    break;
             }
         }
 

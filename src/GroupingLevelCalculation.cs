@@ -27,14 +27,8 @@ namespace PropertyCalculator
         /// </summary>
         public override IEnumerable<ValidationFinding> Validate()
         {
-            if (CalculatedProperty.Properties == null || CalculatedProperty.Properties.Count < 1)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Warning,
-                    "Calculation Rules",
-                    "Grouping level has no calculation rules.");
+            if (CalculatedProperty.Properties == null)
                 yield break;
-            }
 
             // Nested rules can only reach the classes that pass this level's basic conditions, so
             // the classes are narrowed here as RemoveProperty narrows them for its own check.

@@ -8,8 +8,8 @@ using System.Linq;
 namespace PropertyCalculator
 {
     /// <summary>
-    /// Collects related objects either for immediate update or for deferred update through
-    /// system-wide named value storage.
+    /// Collects related objects either for immediate update or for deferred update through the
+    /// update queue in named value storage (MFSystemTypedNVS, Constants.NVS_namespace_objectupdate).
     /// </summary>
     public class ObjectsToUpdate
     {

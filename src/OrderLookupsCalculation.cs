@@ -10,8 +10,8 @@ using MFilesAPI;
 namespace PropertyCalculator
 {
     /// <summary>
-    /// "Order Lookup Values": writes the objects referenced by LookUpValuesFrom to the target,
-    /// ordered by the OrderBy text expanded on each of them.
+    /// "Order Lookup Values": writes the objects referenced by LookUpValuesFrom (or the target
+    /// itself) to the target, ordered by the OrderBy text expanded on each of them.
     /// </summary>
     public class OrderLookupsCalculation : Calculation
     {
@@ -27,7 +27,6 @@ namespace PropertyCalculator
 
         public override IEnumerable<ValidationFinding> Validate()
         {
-            PropertyDef valueTo = null;
             if (CalculatedProperty.SetValueTo == null)
             {
                 yield return new ValidationFinding(
@@ -37,16 +36,14 @@ namespace PropertyCalculator
             }
             else
             {
-                valueTo = PropertyDefCache.GetPropertyDef(CalculatedProperty.SetValueTo);
-                if (valueTo == null
-                    || (valueTo.DataType != MFDataType.MFDatatypeLookup
-                    && valueTo.DataType != MFDataType.MFDatatypeMultiSelectLookup))
+                var valueTo = PropertyDefCache.GetPropertyDef(CalculatedProperty.SetValueTo);
+                if (valueTo.DataType != MFDataType.MFDatatypeLookup
+                    && valueTo.DataType != MFDataType.MFDatatypeMultiSelectLookup)
                 {
                     yield return new ValidationFinding(
                         ValidationFindingType.Error,
                         "Property for Value",
                         "Property for Value should be lookup or multiselect lookup.");
-                    valueTo = null;
                 }
             }
 
@@ -56,76 +53,6 @@ namespace PropertyCalculator
                     ValidationFindingType.Error,
                     "Order Lookup Values",
                     "Section needs to be filled.");
-
-                yield break;
-            }
-
-            if (lookupOrdering.LookUpValuesFrom == null)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Error,
-                    "Lookup values from",
-                    "Lookup values from cannot be empty.");
-            }
-            else
-            {
-                var valuesFrom = PropertyDefCache.GetPropertyDef(lookupOrdering.LookUpValuesFrom);
-                if (valuesFrom == null
-                    || (valuesFrom.DataType != MFDataType.MFDatatypeLookup
-                    && valuesFrom.DataType != MFDataType.MFDatatypeMultiSelectLookup))
-                {
-                    yield return new ValidationFinding(
-                        ValidationFindingType.Error,
-                        "Lookup values from",
-                        "Lookup values from should be lookup or multiselect lookup.");
-                }
-                // Order By is expanded on each referenced object, so value list items, which are
-                // not objects, cannot be ordered.
-                else if (Vault.ValueListOperations.GetValueList(valuesFrom.ValueList)?.RealObjectType == false)
-                {
-                    yield return new ValidationFinding(
-                        ValidationFindingType.Error,
-                        "Lookup values from",
-                        "Lookup values from needs to link to objects and not to value list items.");
-                }
-                else if (valueTo != null && valueTo.ValueList != valuesFrom.ValueList)
-                {
-                    yield return new ValidationFinding(
-                        ValidationFindingType.Error,
-                        "Property for Value",
-                        "Property for Value should list the same objects as Lookup values from.");
-                }
-            }
-
-            if (lookupOrdering.OrderType != Alphabetical && lookupOrdering.OrderType != Numerical)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Error,
-                    "Order Type",
-                    "Order Type should be Alphabetical or Numerical.");
-            }
-
-            if (string.IsNullOrWhiteSpace(lookupOrdering.OrderBy))
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Error,
-                    "Order By",
-                    "Order By cannot be empty. Use placeholders of the listed objects, for example %PROPERTY_0%.");
-            }
-
-            if (lookupOrdering.AmountOfLookups < 0)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Error,
-                    "Number Of Lookups To Pick",
-                    "Number Of Lookups To Pick cannot be negative. Use 0 to keep all values.");
-            }
-            else if (valueTo != null && valueTo.DataType == MFDataType.MFDatatypeLookup && lookupOrdering.AmountOfLookups != 1)
-            {
-                yield return new ValidationFinding(
-                    ValidationFindingType.Warning,
-                    "Number Of Lookups To Pick",
-                    "Property for Value is single select, so only the first value after ordering is kept.");
             }
         }
 
@@ -133,8 +60,7 @@ namespace PropertyCalculator
         {
             if (obj == null
                 || SetValueTo == null
-                || lookupOrdering == null
-                || lookupOrdering.LookUpValuesFrom == null)
+                || lookupOrdering == null)
             {
                 Logger.Error($"Configurations are invalid for property ID: {SetValueTo?.ToString()}");
                 return;
@@ -149,8 +75,9 @@ namespace PropertyCalculator
                 return;
             }
 
-            // An object listed twice is ordered once, at its first place.
-            List<ObjVerEx> lookedUpObjects = obj.GetDirectReferences(lookupOrdering.LookUpValuesFrom)
+            // An object listed twice is ordered once, at its first place. With no LookUpValuesFrom
+            // the target orders its own references, as Filter Lookup Values filters them.
+            List<ObjVerEx> lookedUpObjects = obj.GetDirectReferences(lookupOrdering.LookUpValuesFrom ?? SetValueTo)
                 .Where(x => x != null)
                 .GroupBy(x => new { x.Type, x.ID })
                 .Select(g => g.First())

@@ -7,7 +7,6 @@ namespace PropertyCalculator
 	public enum PropertyConditionValueType
 	{
 		Constant,
-		Dynamic,
-		PointToCurrentObject
+		Dynamic
 	}
 }

@@ -50,7 +50,7 @@ namespace PropertyCalculator
             // every remaining class that has it.
             foreach (ObjectClass classConfig in finalClasses)
             {
-                if (classConfig.AssociatedPropertyDefs.Cast<AssociatedPropertyDef>().ToList().Any(x => x.PropertyDef == CalculatedProperty.SetValueTo.ID))
+                if (classConfig.AssociatedPropertyDefs.Cast<AssociatedPropertyDef>().ToList().Any(x => x.PropertyDef == CalculatedProperty.SetValueTo?.ID))
                 {
                     yield return new ValidationFinding(ValidationFindingType.Error,
                         "Property for Value",

@@ -63,8 +63,8 @@ namespace PropertyCalculator
                 return;
             }
             // Without KeepPreviousContent the property is cleared first, so the search results
-            // replace the old value instead of adding to it.
-            if (!searchObjects.KeepPreviousContent)
+            // replace the old value instead of adding to it. A target not yet on the object starts empty.
+            if (!searchObjects.KeepPreviousContent || !obj.HasProperty(SetValueTo))
             {
                 obj.SetProperty(SetValueTo, propertyDef.DataType, null);
             }

@@ -25,7 +25,7 @@ namespace PropertyCalculator
 
         public override IEnumerable<ValidationFinding> Validate()
         {
-            if (!email.AllowEmailSending)
+            if (email?.AllowEmailSending != true)
             {
                 yield return new ValidationFinding(ValidationFindingType.Error, "Cloud", SendEmailNotAllowedError);
             }
@@ -52,8 +52,8 @@ namespace PropertyCalculator
         public override void Calculate(ObjVerEx obj)
         {
             // Sending must be explicitly allowed; otherwise nothing is sent and the status
-            // property is left unchanged.
-            if (!email.AllowEmailSending)
+            // property is left unchanged. A missing Email section is handled below.
+            if (email?.AllowEmailSending == false)
             {
                 Logger.Error($"{SendEmailNotAllowedError}");
                 return;

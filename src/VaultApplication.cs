@@ -270,7 +270,7 @@ namespace PropertyCalculator
                 // Only activated validations for the list of the saved item are used. A RegExp
                 // that is null skips that rule. The first failed match throws, which cancels the
                 // operation and shows ValidationFailedMessage to the user.
-                foreach (var valuelistValidation in Configuration.ValuelistOperations.ValuelistValidation.Where(x => x.Activated && x.Valuelist.ID == env.ValueListItem.ValueListID).ToList())
+                foreach (var valuelistValidation in Configuration.ValuelistOperations.ValuelistValidation.Where(x => x.Activated && x.Valuelist?.ID == env.ValueListItem.ValueListID).ToList())
                 {
                     if (valuelistValidation.RegExp != null)
                     {

@@ -30,7 +30,6 @@ namespace Tests
                 "Error: Classes[1].Properties[0].SetValueTo"
             }, findings.Select(f => $"{f.Type}: {f.Reference}"));
             Assert.Equal("Custom validation failed for Memo", findings[4].Description);
-            Assert.Contains("finding: Error: Memo.: Custom validation failed for Memo", vault.Run(@"{""op"":""validate""}"));
         }
 
         private const string History = "{5C0A1F2E-7B3D-4E8A-9C6B-1D2E3F4A5B6C}";

@@ -27,6 +27,7 @@ namespace Tests
                 {Note("odd title", $@"{{""ConditionType"":""Match with RegExp"",""MatchRegExp"":""Do not Match with RegExp"",{title}}}")},
                 {Note("files edited", @"{""ConditionType"":""File Modified"",""FileChangeType"":""Files Edited""}")},
                 {Note("added", @"{""ConditionType"":""File Modified"",""FileChangeType"":""File Added""}")},
+                {Note("added large", $@"{{""ConditionType"":""File Modified"",""FileChangeType"":""File Added""}},{{""ConditionType"":""Basic Conditions"",{large}}}")},
                 {Note("removed", @"{""ConditionType"":""File Modified"",""FileChangeType"":""File Removed""}")},
                 {Note("edited", @"{""ConditionType"":""File Modified"",""FileChangeType"":""Existing File Edited""}")},
                 {Note("renamed", @"{""ConditionType"":""File Modified"",""FileChangeType"":""File Renamed""}")},
@@ -37,7 +38,7 @@ namespace Tests
                 ""files"":[{""title"":""scan"",""extension"":""txt"",""content"":""page 1""}]}");
             var invoice = new MFilesAPI.ObjVer();
             invoice.SetIDs(102, 1, 1);
-            Assert.Equal(Lines("held:", "basic", "amount changed", "advanced", "title", "files edited", "added"), vault.Text(invoice, "PD.Notes"));
+            Assert.Equal(Lines("held:", "basic", "amount changed", "advanced", "title", "files edited", "added", "added large"), vault.Text(invoice, "PD.Notes"));
             // Main <= related: Quantity 4 <= Rating (Acme 5, Globex 3, Initech 8)
             Assert.Equal("Acme; Initech", vault.Text(invoice, "PD.Customers"));
 

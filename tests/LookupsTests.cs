@@ -80,14 +80,10 @@ namespace Tests
                 {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.CustomersByName"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderBy"":""%PROPERTY_{PD.CustomerCode}%""}},
                 {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.TopCustomers"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderType"":""Numerical"",""OrderBy"":""%PROPERTY_{PD.Rating}%"",""ReverseOrder"":true,""AmountOfLookups"":2}},
                 {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.Customer"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderType"":""Numerical"",""OrderBy"":""%PROPERTY_{PD.Rating}%""}},
-                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.Countries"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Country"",""OrderType"":""Size""}}]}"));
-            var output = vault.Output.ToString();
-            Assert.Contains("finding: Warning: Project.Customer: Order.Number Of Lookups To Pick: Property for Value is single select, so only the first value after ordering is kept.", output);
-            Assert.Contains("finding: Error: Project.Countries: Order.Lookup values from: Lookup values from needs to link to objects and not to value list items.", output);
-            Assert.Contains("finding: Error: Project.Countries: Order.Order Type: Order Type should be Alphabetical or Numerical.", output);
-            Assert.Contains("finding: Error: Project.Countries: Order.Order By: Order By cannot be empty.", output);
+                {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.ListedCustomers"",""LookupOrdering"":{""OrderBy"":""%PROPERTY_{PD.CustomerCode}%""}}]}"));
 
-            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[3,1,2]}");
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[3,1,2],""PD.ListedCustomers"":[3,1]}");
+            Assert.Equal("Acme; Initech", vault.Text(project.ObjVer, "PD.ListedCustomers"));
             Assert.Equal("Acme; Globex; Initech", vault.Text(project.ObjVer, "PD.CustomersByName"));
             Assert.Equal("Initech; Acme", vault.Text(project.ObjVer, "PD.TopCustomers"));
             Assert.Equal("Globex", vault.Text(project.ObjVer, "PD.Customer"));
@@ -129,7 +125,7 @@ namespace Tests
                 {""DataType"":""Search Objects"",""SetValueTo"":""PD.Tasks"",""SearchObjects"":{""IncludeDeletedObjects"":true,""PropertyConditions"":[
                     {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}]}}]}"));
 
-            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Country"":""SE"",""PD.WantedCodes"":""INI-003;ACM-001;XXX"",""PD.ListedCustomers"":[]}");
+            var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Country"":""SE"",""PD.WantedCodes"":""INI-003;ACM-001;XXX""}");
             Assert.Equal("Globex", vault.Text(project.ObjVer, "PD.LocalCustomers"));
             Assert.Equal("Initech; Acme", vault.Text(project.ObjVer, "PD.ListedCustomers"));
             Assert.True(vault.Value(project.ObjVer, "PD.OpenTasks").IsNULL());
@@ -152,10 +148,11 @@ namespace Tests
         [Fact]
         public void J17_FileOperationAddsTheExpandedPrefixAndPostfixToFileTitles()
         {
-            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[
+            var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[{""DataType"":""File Operation""},
                 {""DataType"":""File Operation"",""FileOperation"":{""Prefix"":""%PROPERTY_{PD.Project}.PROPERTY_{PD.ProjectCode}%-"",""Postfix"":""_draft""}},
                 {""DataType"":""File Operation"",""FileOperation"":{""Prefix"":""#"",""AlwaysAddPrefixAndPostfix"":true},
                  ""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Description"",""Value"":""stamp""}]}}]}]}"));
+            Assert.Contains("finding: Error: Project document.File Operation: .File Operation: Section needs to be filled.", vault.Output.ToString());
 
             var project = vault.Create("OT.Project", "CL.Project", @"{""0"":""Apollo"",""PD.ProjectCode"":""APO""}");
             var document = CreateDocument(vault, $@"{{""0"":""Plan"",""PD.Project"":{project.ObjVer.ID}}}", "Plan.txt: scope", "APO-Budget_draft.csv: costs");

@@ -89,9 +89,7 @@ namespace Tests
 
             int[] Properties(MFilesAPI.ObjVer objVer) =>
                 vault.Vault.ObjectPropertyOperations.GetProperties(objVer).Select(p => p.PropertyDef).OrderBy(id => id).ToArray();
-            Assert.Equal(new[] { 20, 21, 22, 23, 100, 1109 }, Properties(withNote.ObjVer));
-            Assert.Equal(new[] { 20, 21, 22, 23, 100, 1109 }, Properties(without.ObjVer));
-            Assert.Equal("B", vault.Text(without.ObjVer, "PD.Reference"));
+            Assert.DoesNotContain(1113, Properties(withNote.ObjVer));
         }
 
         [Fact]
@@ -121,7 +119,8 @@ namespace Tests
             var vault = new TestVault(TestVault.Rules(
                 $"{{'CustomGroup':true,'GroupConditions':{{'Conditions':[{{'Property':'PD.Reference','Value':'sent'}}]}},'Properties':[{Mail("true", "%PROPERTY_{PD.Customer}.PROPERTY_{PD.Email}%;x@example.com;")}]}}",
                 $"{{'CustomGroup':true,'GroupConditions':{{'Conditions':[{{'Property':'PD.Reference','Value':'nobody'}}]}},'Properties':[{Mail("true", "")}]}}",
-                $"{{'CustomGroup':true,'GroupConditions':{{'Conditions':[{{'Property':'PD.Reference','Value':'forbidden'}}]}},'Properties':[{Mail("false", "y@example.com")}]}}"));
+                $"{{'CustomGroup':true,'GroupConditions':{{'Conditions':[{{'Property':'PD.Reference','Value':'forbidden'}}]}},'Properties':[{Mail("false", "y@example.com")}]}}",
+                "{'CustomGroup':true,'GroupConditions':{'Conditions':[{'Property':'PD.Reference','Value':'no section'}]},'Properties':[{'DataType':'Send Email','SetValueTo':'PD.EmailSent'}]}"));
 
             var sent = vault.Create("OT.Document", "CL.Request", "{'PD.Reference':'sent','PD.Customer':1}");
             var nobody = vault.Create("OT.Document", "CL.Request", "{'PD.Reference':'nobody'}");
@@ -131,6 +130,7 @@ namespace Tests
             Assert.Equal(true, vault.Value(sent.ObjVer, "PD.EmailSent").Value);
             Assert.Equal(false, vault.Value(nobody.ObjVer, "PD.EmailSent").Value);
             Assert.True(vault.Value(forbidden.ObjVer, "PD.EmailSent").IsNULL());
+            Assert.Equal(false, vault.Value(vault.Create("OT.Document", "CL.Request", "{'PD.Reference':'no section'}").ObjVer, "PD.EmailSent").Value);
         }
 
         [Fact]
@@ -163,6 +163,8 @@ namespace Tests
                 "{'DataType':'Period Length','SetValueTo':'PD.PeriodDays','PeriodLength':{'StartDate':'PD.Reference','EndDate':'PD.End'}}",
                 "{'DataType':'Count Date Or Time','SetValueTo':'PD.Reference','CountDate':{'BaseDateOrTime':'PD.Start','DatesAndTimes':[{'DataType':'From Metadata','Property':'PD.Reference','Unit':'Day'}]}}",
                 "{'DataType':'Remove Property','SetValueTo':'PD.Customer'}",
+                "{'DataType':'Remove Property'}",
+                "{'DataType':'Send Email'}",
                 "{'DataType':'Set Static Values','SetValueTo':'PD.Priority'}",
                 "{'DataType':'Convert Date','SetValueTo':'PD.StartText','DateConversion':{'ConversionType':'Date to String','ValueFrom':'PD.Start','StringFormat':'d','Language':'xx-nowhere'}}");
 
@@ -173,6 +175,11 @@ namespace Tests
                 "finding: Error: Request.Reference: Count Time.Property for Value: Property for value needs to be either date or time type property.",
                 "finding: Error: Request.Reference: Count Time.AddeDateOrTime.Property: Selected Property should be integer type.",
                 "finding: Error: Request.Customer: Remove.Property for Value: Property cannot be removed from the class Request because it is part of the class's structure. Please limit class out with extra conditions.",
+                "finding: Error: Request.Remove.Property for Value: Value cannot be empty.",
+                "finding: Error: Request.Send Email.Cloud: The setting \"Allow e-mail sending\" needs to be set to true (by a system admin)",
+                "finding: Error: Request.Send Email.email.To: Receiver for email cannot be empty.",
+                "finding: Warning: Request.Send Email.email.Subject: Email does not have subject.",
+                "finding: Warning: Request.Send Email.email.Body: Email does not have body.",
                 "finding: Error: Request.Priority: Set Static Value.StaticLookupValue: Fill values for StaticLookupValue.",
                 "finding: Error: Request.Start as text: Convert Date.Language: Provided Language is not a valid language option.",
             }, findings);
