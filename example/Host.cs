@@ -45,7 +45,7 @@ namespace Example
             foreach (JObject op in JArray.Parse(json))
             {
                 try { Run(op, folder); }
-                catch (Exception e) { Output.WriteLine("blocked: " + e.Message); }
+                catch (Exception e) { Output.WriteLine(e.GetType() == typeof(Exception) ? "blocked: " + e.Message : $"failed: {e.GetType().Name}: {e.Message}"); }
             }
         }
 
@@ -104,7 +104,7 @@ namespace Example
                     Output.WriteLine("deleted");
                     break;
                 case "destroy":
-                    user.ObjectOperations.DestroyObject(Id(op), true, -1);
+                    user.ObjectOperations.DestroyObject(Id(op), op["version"] == null, (int?)op["version"] ?? -1);
                     Output.WriteLine("destroyed");
                     break;
                 case "add-item":

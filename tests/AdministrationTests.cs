@@ -17,7 +17,7 @@ namespace Tests
             var vault = new TestVault(TestVault.Rules(
                 @"{""Class"":""CL.Invoice"",""EventHandlerForPropertyCalculation"":""BeforeCheckInChanges"",""ErrorCases"":[{""ErrorName"":""Large""}],
                    ""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.DueDate"",""Expression"":""x"",""KeepPreviousContent"":true,""Condition"":[{""ConditionType"":""Changed Propertyvalues""}]}]}",
-                @"{""Class"":""CL.Memo"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Missing"",""KeepPreviousContent"":true}]}"));
+                @"{""Class"":""CL.Memo"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Missing"",""KeepPreviousContent"":true},{""DataType"":""Remove Property"",""SetValueTo"":""99999""}]}"));
 
             var findings = vault.Host.Application.ValidateConfiguration().ToList();
             Assert.Equal(new[]
@@ -27,7 +27,8 @@ namespace Tests
                 "ConfigurationFault: BCIC: Invoice.Large.Block Delete, Block Destroy, Block Modification & Block CheckOut",
                 "ConfigurationFault: BCIC: Invoice.Large.Error Message",
                 "Error: Memo.",
-                "Error: Classes[1].Properties[0].SetValueTo"
+                "Error: Classes[1].Properties[0].SetValueTo",
+                "Error: Classes[1].Properties[1].SetValueTo"
             }, findings.Select(f => $"{f.Type}: {f.Reference}"));
             Assert.Equal("Custom validation failed for Memo", findings[4].Description);
             Assert.Contains("finding: Error: Memo.: Custom validation failed for Memo", vault.Run(@"{""op"":""validate""}"));
@@ -42,7 +43,8 @@ namespace Tests
             var configuration = $@"{{""Settings"":{{""ConfHistory"":{{""Activated"":true,""ObjGUID"":""{History}""}}}},
               ""Classes"":[
                 {{""Class"":""CL.Invoice"",""Description"":""totals"",""Properties"":[{{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Total"",""Expression"":""1"",
-                   ""Condition"":[{{""ConditionType"":""Changed Propertyvalues"",""PropertyValues"":[""PD.Amount""]}}]}}],
+                   ""Condition"":[{{""ConditionType"":""Changed Propertyvalues"",""PropertyValues"":[""PD.Amount""]}}]}},
+                  {{""DataType"":""Create Object"",""CreateObject"":{{""CreateAsCopy"":true,""SourceObject"":""%PROPERTY_{{9A8B7C6D-1001-4E5F-A1B2-C3D4E5F60001}}%""}}}}],
                   ""ErrorCases"":[{{""ErrorName"":""E"",""Condition"":[{{""ConditionType"":""Advanced Conditions"",""AdvancedConditions"":""1 > 0""}}]}}],
                   ""ObjectsToUpdate"":[{{""RelatedObject"":{{""ReferenceType"":""Direct"",""ReferenceProperty"":""PD.Customer"",""ObjType"":""OT.Customer"",""Class"":""CL.Customer""}}}}]}},
                 {{""CustomGroup"":true,""EventHandlerForPropertyCalculation"":""BeforeCheckInChanges""}},
@@ -63,6 +65,7 @@ namespace Tests
             Assert.Equal(new[] { "BCIC: Common Rules", "Invoice (totals)", "Custom" }, conf.Classes.Select(c => c.Name));
             var invoices = conf.Classes[1];
             Assert.Equal("Total: Calculation", invoices.Properties[0].Name);
+            Assert.Equal("Create Object: Copy of {Customer}", invoices.Properties[1].Name);
             Assert.Equal("Changed PropValue: Amount", invoices.Properties[0].Condition[0].Name);
             Assert.Equal("Advanced: 1 > 0", invoices.ErrorCases[0].Condition[0].Name);
             Assert.Equal("Customer, Customer, Customer", invoices.ObjectsToUpdate[0].Name);
@@ -76,6 +79,7 @@ namespace Tests
             Assert.Equal(written, HistoryFile(vault.Vault, out var after));
             Assert.Equal(version + 1, after);
             Assert.Contains(LogManager.Lines, l => l.Contains("(Configuration history) is already checked out"));
+            Assert.Contains(LogManager.Lines, l => l.Contains("configurations changed by Alice (1)"));
         }
 
         private static string HistoryFile(Vault vault, out int version)

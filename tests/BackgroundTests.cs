@@ -24,7 +24,8 @@ namespace Tests
                 $@"{{""Class"":""CL.Invoice"",""Properties"":[{Country}],""ObjectsToUpdate"":[{{""Condition"":[{{""ConditionType"":""Changed Propertyvalues"",""PropertyValues"":[""PD.Customer""]}}],
                     ""RelatedObject"":{{""ReferenceType"":""Direct"",""ReferenceProperty"":""PD.Customer"",""UpdateDeletedLookups"":true}},""UpdateImmediately"":true}}]}},
                   {{""Class"":""CL.Customer"",""Properties"":[{Counter}],{Indirect},
-                    ""Condition"":[{{""ConditionType"":""Comparing to Main Object"",""FromRelatedObject"":""'%PROPERTY_{{PD.Country}}%'"",""ComparingOptions"":""<>"",""FromMainObject"":""'%PROPERTY_{{PD.Country}}%'""}}]}}}}]}}"));
+                    ""Condition"":[{{""ConditionType"":""Comparing to Main Object"",""FromRelatedObject"":""'%PROPERTY_{{PD.Country}}%'"",""ComparingOptions"":""<>"",""FromMainObject"":""'%PROPERTY_{{PD.Country}}%'""}}]}}}}]}},
+                  {{""Class"":""CL.Project"",""ObjectsToUpdate"":[{{""RelatedObject"":{{""ReferenceType"":""Direct"",""ReferenceProperty"":""PD.Customers"",""UpdateDeletedLookups"":true}},""UpdateImmediately"":true}}]}}"));
 
             Invoice(v, 1, 50);
             v.Run(Op("modify", id: 1, properties: @"{""PD.Customer"":2}"));
@@ -37,6 +38,11 @@ namespace Tests
             v.Run(@"{""op"":""run-recurring""}");
             Assert.Contains("Country = Norway", v.Run(Op("show", id: 1)));
             Assert.Contains("queue: " + System.Environment.NewLine, v.Run(@"{""op"":""queue""}"));
+
+            v.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Customers"":[1,2]}");
+            v.Run(@"{""op"":""run-tasks""}");
+            v.Run(Op("modify", "OT.Project", 1, @"{""PD.Customers"":[2,3]}"));
+            Assert.Contains("tasks run: 3", v.Run(@"{""op"":""run-tasks""}"));
         }
 
         [Fact]

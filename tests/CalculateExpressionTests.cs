@@ -21,6 +21,7 @@ namespace Tests
                 {Rule("PD.Country", "%PROPERTY_{PD.Customer}.PROPERTY_{PD.Country}%")},
                 {Rule("PD.Countries", "%PROPERTY_{PD.Customer}.PROPERTY_{PD.Country}% %PROPERTY_{PD.Customers}.PROPERTY_{PD.Country}%")},
                 {Rule("PD.Rating", "%PROPERTY_{PD.Description}% * 2")},
+                {Rule("PD.CustomerCode", "%PROPERTY_{9A8B7C6D-1001-4E5F-A1B2-C3D4E5F60001}.PROPERTY_{PD.CustomerCode}%")},
                 {Rule("PD.Days", null)}]}}"));
 
             var invoice = vault.Create("OT.Invoice", "CL.Invoice",
@@ -34,6 +35,7 @@ namespace Tests
             Assert.Equal(new DateTime(2026, 12, 1), vault.Value(invoice.ObjVer, "PD.DueDate").Value);
             Assert.Equal("Finland", vault.Text(invoice.ObjVer, "PD.Country"));
             Assert.Equal("Finland; Sweden", vault.Text(invoice.ObjVer, "PD.Countries"));
+            Assert.Equal("ACM-001", vault.Text(invoice.ObjVer, "PD.CustomerCode"));
             Assert.True(vault.Value(invoice.ObjVer, "PD.Rating").IsNULL());
             Assert.True(vault.Value(invoice.ObjVer, "PD.Days").IsNULL());
         }

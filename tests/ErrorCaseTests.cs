@@ -33,6 +33,13 @@ namespace Tests
             vault.Create("OT.Invoice", "CL.Invoice", @"{""0"":""INV-9 archive"",""PD.Customer"":2}");
             Assert.Equal(Blocked("INV-9 archive is archived."), vault.Run(@"{""op"":""destroy"",""type"":""OT.Invoice"",""id"":3}"));
             Assert.Equal("destroyed" + Environment.NewLine, vault.Run(@"{""op"":""destroy"",""type"":""OT.Invoice"",""id"":3,""user"":-1}"));
+            Assert.StartsWith("failed: KeyNotFoundException: ", vault.Run(@"{""op"":""destroy"",""type"":""OT.Invoice"",""id"":3}"));
+
+            Assert.Equal(4, vault.Create("OT.Invoice", "CL.Invoice", @"{""0"":""INV-10 archive"",""PD.Customer"":2}").ObjVer.ID);
+            vault.Run(@"{""op"":""modify"",""type"":""OT.Invoice"",""id"":4,""properties"":{""0"":""INV-10""}}");
+            Assert.Equal(Blocked("INV-10 archive is archived."), vault.Run(@"{""op"":""destroy"",""type"":""OT.Invoice"",""id"":4,""version"":1}"));
+            vault.Run(@"{""op"":""destroy"",""type"":""OT.Invoice"",""id"":4,""version"":1,""user"":-1}");
+            Assert.Contains("102-4 version 2", vault.Run(@"{""op"":""show"",""type"":""OT.Invoice"",""id"":4}"));
         }
     }
 }

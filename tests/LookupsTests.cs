@@ -127,7 +127,9 @@ namespace Tests
                     {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""},
                     {""SetValueTo"":""PD.Done"",""ValueType"":""Constant"",""StaticValue"":{""TypedValue"":{""DataType"":""Boolean"",""Value"":false}}}]}},
                 {""DataType"":""Search Objects"",""SetValueTo"":""PD.Tasks"",""SearchObjects"":{""IncludeDeletedObjects"":true,""PropertyConditions"":[
-                    {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}]}}]}"));
+                    {""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}]}}]}",
+                @"{""Class"":""CL.Customer"",""Properties"":[{""DataType"":""Search Objects"",""SetValueTo"":""PD.Country"",""SearchObjects"":{}}]}"));
+            Assert.Contains("finding: Error: Customer.Country: Search Objects.Property for Value: Property for Value have to list objects.", vault.Output.ToString());
 
             var project = vault.Create("OT.Project", "CL.Project", @"{""PD.ProjectCode"":""APO"",""PD.Country"":""SE"",""PD.WantedCodes"":""INI-003;ACM-001;XXX"",""PD.ListedCustomers"":[]}");
             Assert.Equal("Globex", vault.Text(project.ObjVer, "PD.LocalCustomers"));

@@ -17,6 +17,7 @@ namespace MFilesAPI
         public bool BasedOnValueList => DataType == MFDataType.MFDatatypeLookup || DataType == MFDataType.MFDatatypeMultiSelectLookup;
         public bool Predefined { get; set; }
         public MFAutomaticValueType AutomaticValueType { get; set; }
+        internal string GUID { get; set; }
     }
 
     public class ObjType

@@ -24,7 +24,7 @@ namespace MFilesAPI
         public static Vault FromJson(string json) => new Vault(VaultStore.FromJson(json), -1, "(server)");
 
         /// <summary>A user's session over the same vault: the operations it starts carry that user.</summary>
-        public Vault AsUser(int userId) => new Vault(Store, userId, "user" + userId);
+        public Vault AsUser(int userId) => new Vault(Store, userId, Store.DisplayName(6, new Lookup { Item = userId }));
 
         public ObjectOperations ObjectOperations => new ObjectOperations(this);
         public ObjectPropertyOperations ObjectPropertyOperations => new ObjectPropertyOperations(this);
@@ -136,14 +136,22 @@ namespace MFilesAPI
             });
         }
 
+        /// <summary>Destroys the object (raising 12), or one version of it that is not the latest (raising 31 on it).</summary>
         public void DestroyObject(ObjID objID, bool destroyAllVersions, int objectVersion)
         {
             Store.Operation(() =>
             {
                 var o = Store.Get(objID);
+                if (!destroyAllVersions)
+                {
+                    var v = o.Version(objectVersion);
+                    if (v == o.Latest) throw new InvalidOperationException($"Version {objID}-{v.Version} is the latest; destroy the object instead.");
+                    Store.Raise(MFEventHandlerType.MFEventHandlerBeforeDestroyObjectVersion, o, vault, v);
+                    return o.Versions.Remove(v);
+                }
                 Store.Raise(MFEventHandlerType.MFEventHandlerBeforeDestroyObject, o, vault);
-                Store.Objects.Remove((o.ObjID.Type, o.ObjID.ID));
-                return 0;
+                Store.Destroyed.Add((o.ObjID.Type, o.ObjID.ID));
+                return Store.Objects.Remove((o.ObjID.Type, o.ObjID.ID));
             });
         }
 
@@ -267,7 +275,8 @@ namespace MFilesAPI
         public IEnumerable<PropertyDef> GetPropertyDefs() => store.PropertyDefs.Values.ToList();
         public PropertyDef GetPropertyDef(int id) => store.PropertyDefs.TryGetValue(id, out var p) ? p : throw new KeyNotFoundException($"Property definition {id} not found.");
         public int GetPropertyDefIDByAlias(string alias) => store.PropertyDefs.Values.FirstOrDefault(p => p.Alias == alias)?.ID ?? -1;
-        public int GetPropertyDefIDByGUID(string guid) => throw new KeyNotFoundException($"Property definition {guid} not found.");
+        public int GetPropertyDefIDByGUID(string guid) =>
+            store.PropertyDefs.Values.FirstOrDefault(p => p.GUID != null && Guid.Parse(p.GUID) == Guid.Parse(guid))?.ID ?? throw new KeyNotFoundException($"Property definition {guid} not found.");
     }
 
     public class ClassOperations
@@ -283,7 +292,7 @@ namespace MFilesAPI
     {
         private readonly VaultStore store;
         internal ObjectTypeOperations(VaultStore store) { this.store = store; }
-        public ObjType GetObjectType(int id) => store.ObjTypes.TryGetValue(id, out var t) && t.RealObjectType ? t : throw new KeyNotFoundException($"Object type {id} not found.");
+        public ObjType GetObjectType(int id) => store.ObjTypes.TryGetValue(id, out var t) ? t : throw new KeyNotFoundException($"Object type {id} not found.");
         public int GetObjectTypeIDByAlias(string alias) => store.ObjTypes.Values.FirstOrDefault(p => p.RealObjectType && p.Alias == alias)?.ID ?? -1;
     }
 

@@ -37,6 +37,8 @@ namespace MFilesAPI
         public List<Workflow> Workflows = new List<Workflow>();
         public List<ValueListItem> Items = new List<ValueListItem>();
         public Dictionary<(int, int), StoredObject> Objects = new Dictionary<(int, int), StoredObject>();
+        /// <summary>IDs of destroyed objects: new objects never take them again.</summary>
+        public List<(int, int)> Destroyed = new List<(int, int)>();
         public Dictionary<(MFNamedValueType, string), NamedValues> NamedValues = new Dictionary<(MFNamedValueType, string), NamedValues>();
         public List<SentMail> Outbox = new List<SentMail>();
         public List<MFiles.VAF.AppTasks.PendingTask> Tasks = new List<MFiles.VAF.AppTasks.PendingTask>();
@@ -52,7 +54,7 @@ namespace MFilesAPI
 
         public StoredObject NewObject(int type)
         {
-            var id = Objects.Keys.Where(k => k.Item1 == type).Select(k => k.Item2).DefaultIfEmpty(0).Max() + 1;
+            var id = Objects.Keys.Concat(Destroyed).Where(k => k.Item1 == type).Select(k => k.Item2).DefaultIfEmpty(0).Max() + 1;
             var o = new StoredObject { ObjID = new ObjID { Type = type, ID = id }, Guid = System.Guid.NewGuid().ToString("B").ToUpperInvariant() };
             Objects[(type, id)] = o;
             return o;
@@ -85,8 +87,8 @@ namespace MFilesAPI
             finally { CurrentTransaction = outerCurrent; }
         }
 
-        public void Raise(MFEventHandlerType type, StoredObject o, Vault vault) =>
-            EventSink?.Invoke(new VaultEvent { Type = type, ObjVer = Info(o, o.Latest).ObjVer, CurrentUserID = vault.SessionInfo.UserID, Vault = new Vault(this, -1, "(server)") });
+        public void Raise(MFEventHandlerType type, StoredObject o, Vault vault, StoredVersion v = null) =>
+            EventSink?.Invoke(new VaultEvent { Type = type, ObjVer = Info(o, v ?? o.Latest).ObjVer, CurrentUserID = vault.SessionInfo.UserID, Vault = new Vault(this, -1, "(server)") });
 
         public void RaiseItem(ValueListItem item, Vault vault) =>
             EventSink?.Invoke(new VaultEvent { Type = MFEventHandlerType.MFEventHandlerBeforeCreateNewValueListItem, ValueListItem = item, CurrentUserID = vault.SessionInfo.UserID, Vault = new Vault(this, -1, "(server)") });
@@ -252,7 +254,7 @@ namespace MFilesAPI
             foreach (var p in d["propertyDefs"] ?? new JArray())
                 s.PropertyDefs[(int)p["id"]] = new PropertyDef
                 {
-                    ID = (int)p["id"], Name = (string)p["name"], Alias = (string)p["alias"],
+                    ID = (int)p["id"], Name = (string)p["name"], Alias = (string)p["alias"], GUID = (string)p["guid"],
                     DataType = (MFDataType)Enum.Parse(typeof(MFDataType), "MFDatatype" + (string)p["dataType"]),
                     ValueList = p["valueList"] == null ? 0 : s.ListID(p["valueList"]),
                     Predefined = (bool?)p["predefined"] ?? false,

@@ -30,7 +30,7 @@ namespace MFiles.VAF.Configuration
         /// <summary>Finds the ID by alias (or ID) among the vault's elements of the given kind.</summary>
         public void Resolve(Vault vault, Type type)
         {
-            if (int.TryParse(Alias, out var id)) { ID = id; return; }
+            if (int.TryParse(Alias, out var id)) { ID = Ids(vault.Store, type).Contains(id) ? id : -1; return; }
             switch (type.Name)
             {
                 case nameof(PropertyDef): ID = vault.PropertyDefOperations.GetPropertyDefIDByAlias(Alias); break;
@@ -42,6 +42,11 @@ namespace MFiles.VAF.Configuration
                 default: ID = -1; break;
             }
         }
+
+        private static IEnumerable<int> Ids(VaultStore s, Type type) =>
+            type == typeof(PropertyDef) ? s.PropertyDefs.Keys : type == typeof(ObjType) ? s.ObjTypes.Values.Where(t => t.RealObjectType).Select(t => t.ID)
+            : type == typeof(ObjectClass) ? s.Classes.Keys : type == typeof(ValueListKind) ? s.ObjTypes.Keys
+            : type == typeof(Workflow) ? s.Workflows.Select(w => w.ID) : type == typeof(StateKind) ? s.Items.Where(i => i.ValueListID == 8).Select(i => i.ID) : new int[0];
 
         public static implicit operator int(MFIdentifier identifier) => identifier?.ID ?? -1;
         public static implicit operator MFIdentifier(int id) => new MFIdentifier(id);

@@ -187,6 +187,9 @@ namespace MFiles.VAF.Common
             ExpandPlaceholders(text, new PlaceholderTemplateSettings { HideMissingValues = hideMissingValues, UseNumericDigitGrouping = useNumericDigitGrouping }).Text;
 
         public override string ToString() => $"{Title} ({Type}-{ID}-{Version})";
+        /// <summary>Two of the same object version are equal.</summary>
+        public override bool Equals(object obj) => obj is ObjVerEx other && other.ObjVer.ToString() == ObjVer.ToString();
+        public override int GetHashCode() => ObjVer.ToString().GetHashCode();
     }
 
     public class ObjectSearchResults : ComCollection<ObjectVersion>

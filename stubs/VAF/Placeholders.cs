@@ -1,5 +1,5 @@
 // Stand-in for the Vault Application Framework's placeholders (MFiles.VAF.Placeholders):
-// %PROPERTY_{alias}%, %PROPERTY_123% and chains through lookups %PROPERTY_{a}.PROPERTY_{b}%,
+// %PROPERTY_{alias}%, %PROPERTY_{GUID}%, %PROPERTY_123% and chains through lookups %PROPERTY_{a}.PROPERTY_{b}%,
 // expanded on an ObjVerEx. Not the real framework.
 using System;
 using System.Collections.Generic;
@@ -110,7 +110,8 @@ namespace MFiles.VAF.Placeholders
             {
                 var key = steps[i].Groups[1].Success ? steps[i].Groups[1].Value : steps[i].Groups[2].Value;
                 int id;
-                try { id = store.PropertyID(key); } catch (KeyNotFoundException) { return new List<(ObjVerEx, TypedValue)>(); }
+                try { id = Guid.TryParse(key, out _) ? obj.Vault.PropertyDefOperations.GetPropertyDefIDByGUID(key) : store.PropertyID(key); }
+                catch (KeyNotFoundException) { return new List<(ObjVerEx, TypedValue)>(); }
                 if (i == steps.Count - 1)
                     return objects.Select(o => (o, o.GetProperty(id)?.TypedValue ?? new TypedValue())).ToList();
                 objects = objects.SelectMany(o => o.GetDirectReferences(id, true)).ToList();
