@@ -42,7 +42,6 @@ namespace MFilesAPI
         public string Name { get; set; }
         public string Alias { get; set; }
         public int ObjectType { get; set; }
-        public int Workflow { get; set; }
         public AssociatedPropertyDefs AssociatedPropertyDefs { get; set; } = new AssociatedPropertyDefs();
     }
     public class ObjectClasses : ComCollection<ObjectClass> { }
@@ -64,7 +63,7 @@ namespace MFilesAPI
         public string Extension { get; set; }
         public string FileGUID { get; set; }
         public DateTime ChangeTimeUtc { get; set; }
-        public FileVer FileVer => new FileVer { ID = ID, Version = Version };
+        public FileVer FileVer => new FileVer { ID = ID };
         internal byte[] Content { get; set; }
         internal ObjectFile Clone() => (ObjectFile)MemberwiseClone();
         public Stream OpenRead(Vault vault) => new MemoryStream(Content ?? new byte[0], false);
@@ -85,7 +84,6 @@ namespace MFilesAPI
         public bool SingleFile { get; set; }
         public bool ObjectCheckedOut { get; set; }
         public bool Deleted { get; set; }
-        public int Class { get; set; }
         public DateTime LastModifiedUtc { get; set; }
     }
 

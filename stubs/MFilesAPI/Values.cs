@@ -14,7 +14,6 @@ namespace MFilesAPI
         public int Count => items.Count;
         public T this[int index] { get => items[index - 1]; set => items[index - 1] = value; }
         public void Add(int index, T item) { if (index < 0) items.Add(item); else items.Insert(index - 1, item); }
-        public void Remove(int index) => items.RemoveAt(index - 1);
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -35,7 +34,6 @@ namespace MFilesAPI
 
     public interface ILookups : IEnumerable<Lookup>
     {
-        int Count { get; }
         void Add(int index, Lookup item);
     }
 
@@ -184,14 +182,12 @@ namespace MFilesAPI
         public int Version { get; set; }
         public ObjID ObjID { get { var o = new ObjID(); o.SetIDs(Type, ID); return o; } }
         public void SetIDs(int objType, int id, int version) { Type = objType; ID = id; Version = version; }
-        public ObjVer Clone() { var v = new ObjVer(); v.SetIDs(Type, ID, Version); return v; }
         public override string ToString() => $"{Type}-{ID}-{Version}";
     }
 
     public class FileVer
     {
         public int ID { get; set; }
-        public int Version { get; set; }
     }
 
     public class NamedValues

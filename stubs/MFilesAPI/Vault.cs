@@ -331,7 +331,6 @@ namespace MFilesAPI
     public class Workflow
     {
         public int ID { get; set; }
-        public string Name { get; set; }
         public string Alias { get; set; }
     }
 

@@ -146,7 +146,6 @@ namespace MFilesAPI
                 ObjVer = ov, Title = Title(v), Files = new ObjectFiles(v.Files.Select(f => f.Clone())),
                 SingleFile = v.Props.SearchForProperty(22)?.TypedValue.Value as bool? ?? false,
                 ObjectCheckedOut = o.CheckedOut, Deleted = o.Deleted,
-                Class = v.Props.SearchForProperty(100)?.TypedValue.GetValueAsLookup()?.Item ?? -1,
                 LastModifiedUtc = v.Props.SearchForProperty(21)?.TypedValue.Value as DateTime? ?? DateTime.MinValue
             };
         }
@@ -235,7 +234,7 @@ namespace MFilesAPI
             }
             foreach (var w in d["workflows"] ?? new JArray())
             {
-                s.Workflows.Add(new Workflow { ID = (int)w["id"], Name = (string)w["name"], Alias = (string)w["alias"] });
+                s.Workflows.Add(new Workflow { ID = (int)w["id"], Alias = (string)w["alias"] });
                 s.Items.Add(new ValueListItem { ValueListID = 7, ID = (int)w["id"], Name = (string)w["name"], Alias = (string)w["alias"] });
                 foreach (var st in w["states"] ?? new JArray())
                     s.Items.Add(new ValueListItem { ValueListID = 8, ID = (int)st["id"], Name = (string)st["name"], Alias = (string)st["alias"], OwnerID = (int)w["id"] });

@@ -41,7 +41,7 @@ namespace MFiles.VAF
                 {
                     var env = new EventHandlerEnvironment
                     {
-                        EventType = ev.Type, Vault = ev.Vault, ObjVer = ev.ObjVer, CurrentUserID = ev.CurrentUserID,
+                        EventType = ev.Type, Vault = ev.Vault, CurrentUserID = ev.CurrentUserID,
                         ObjVerEx = ev.ObjVer == null ? null : new ObjVerEx(ev.Vault, ev.ObjVer), ValueListItem = ev.ValueListItem,
                         CurrentTransactionID = Text(ev.Vault.Store.CurrentTransaction), MasterTransactionID = Text(ev.Vault.Store.MasterTransaction)
                     };
@@ -106,8 +106,7 @@ namespace MFiles.VAF.AppTasks
     {
         public Vault Vault { get; set; }
         public TDirective Directive { get; set; }
-        public List<string> Progress { get; } = new List<string>();
-        public void Update(int percentDone = 0, string message = null, object details = null) => Progress.Add($"{percentDone}% {message}");
+        public void Update(int percentDone = 0, string message = null, object details = null) { }
     }
 }
 
@@ -124,23 +123,19 @@ namespace MFiles.VAF.Extensions
 
     public class Frequency
     {
-        public TimeSpan Interval { get; set; }
-        public static explicit operator Frequency(TimeSpan interval) => new Frequency { Interval = interval };
+        public static explicit operator Frequency(TimeSpan interval) => new Frequency();
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class RecurringOperationConfigurationAttribute : Attribute
     {
-        public RecurringOperationConfigurationAttribute(string queueId, string taskType) { QueueId = queueId; TaskType = taskType; }
-        public string QueueId { get; }
-        public string TaskType { get; }
+        public RecurringOperationConfigurationAttribute(string queueId, string taskType) { }
         public string Label { get; set; }
     }
 
     public abstract class ConfigurableVaultApplicationBase<TConfiguration> : VaultApplicationBase where TConfiguration : class, new()
     {
         private const string ConfigurationNamespace = "MFiles.VAF.Configuration.Stored";
-        private List<string> unresolved = new List<string>();
 
         protected ConfigurableVaultApplicationBase() { ConfManager = new ConfigurationManager(this); }
 
@@ -159,7 +154,7 @@ namespace MFiles.VAF.Extensions
         private TConfiguration Parse(Vault vault, string text)
         {
             var conf = JsonConvert.DeserializeObject<TConfiguration>(text) ?? new TConfiguration();
-            unresolved = IdentifierResolver.Resolve(vault, conf);
+            IdentifierResolver.Resolve(vault, conf);
             return conf;
         }
 
@@ -247,8 +242,7 @@ namespace MFiles.VAF.Extensions.Dashboards
     [AttributeUsage(AttributeTargets.Method)]
     public class ShowOnDashboardAttribute : Attribute
     {
-        public ShowOnDashboardAttribute(string name) { Name = name; }
-        public string Name { get; }
+        public ShowOnDashboardAttribute(string name) { }
         public bool ShowRunCommand { get; set; }
     }
 }

@@ -19,7 +19,6 @@ namespace MFiles.VAF.Configuration
     [JsonConverter(typeof(MFIdentifierConverter))]
     public class MFIdentifier
     {
-        public MFIdentifier() { }
         public MFIdentifier(string aliasOrId) { Alias = aliasOrId; if (int.TryParse(aliasOrId, out var id)) ID = id; }
         public MFIdentifier(int id) { ID = id; Alias = id.ToString(CultureInfo.InvariantCulture); }
 
@@ -329,17 +328,11 @@ namespace MFiles.VAF.Configuration.Logging
 
 namespace MFiles.VAF.Configuration.Validation
 {
-    public interface IConditionalRequirement
-    {
-        string Description { get; }
-        string JsPath { get; }
-        bool IsRequired(object conf);
-    }
+    public interface IConditionalRequirement { }
 
     public class RequireWhenAttribute : Attribute
     {
-        public RequireWhenAttribute(Type requirement) { Requirement = requirement; }
-        public Type Requirement { get; }
+        public RequireWhenAttribute(Type requirement) { }
     }
 }
 

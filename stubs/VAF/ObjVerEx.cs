@@ -24,7 +24,6 @@ namespace MFiles.VAF.Common
         }
 
         public ObjVerEx(Vault vault, ObjVer objVer) : this(vault, objVer.Type, objVer.ID, objVer.Version) { }
-        public ObjVerEx(Vault vault, ObjectVersion info) : this(vault, info.ObjVer) { }
 
         public Vault Vault { get; }
         public ObjVer ObjVer { get; private set; }
@@ -245,10 +244,8 @@ namespace MFiles.VAF.Common
     {
         public MFPropertyValuesBuilder(Vault vault, PropertyValues values = null)
         {
-            Vault = vault;
             Values = values?.Clone() ?? new PropertyValues();
         }
-        public Vault Vault { get; }
         public PropertyValues Values { get; }
 
         public MFPropertyValuesBuilder Add(MFIdentifier propertyDef, MFDataType dataType, object value)
@@ -265,7 +262,6 @@ namespace MFiles.VAF.Common
     {
         public MFEventHandlerType EventType { get; set; }
         public Vault Vault { get; set; }
-        public ObjVer ObjVer { get; set; }
         public ObjVerEx ObjVerEx { get; set; }
         public ValueListItem ValueListItem { get; set; }
         public int CurrentUserID { get; set; }
