@@ -19,7 +19,6 @@ namespace MFiles.VAF.Configuration
     [JsonConverter(typeof(MFIdentifierConverter))]
     public class MFIdentifier
     {
-        public MFIdentifier() { }
         public MFIdentifier(string aliasOrId) { Alias = aliasOrId; if (int.TryParse(aliasOrId, out var id)) ID = id; }
         public MFIdentifier(int id) { ID = id; Alias = id.ToString(CultureInfo.InvariantCulture); }
 
@@ -30,7 +29,7 @@ namespace MFiles.VAF.Configuration
         /// <summary>Finds the ID by alias (or ID) among the vault's elements of the given kind.</summary>
         public void Resolve(Vault vault, Type type)
         {
-            if (int.TryParse(Alias, out var id)) { ID = id; return; }
+            if (int.TryParse(Alias, out var id)) { ID = Ids(vault.Store, type).Contains(id) ? id : -1; return; }
             switch (type.Name)
             {
                 case nameof(PropertyDef): ID = vault.PropertyDefOperations.GetPropertyDefIDByAlias(Alias); break;
@@ -42,6 +41,11 @@ namespace MFiles.VAF.Configuration
                 default: ID = -1; break;
             }
         }
+
+        private static IEnumerable<int> Ids(VaultStore s, Type type) =>
+            type == typeof(PropertyDef) ? s.PropertyDefs.Keys : type == typeof(ObjType) ? s.ObjTypes.Values.Where(t => t.RealObjectType).Select(t => t.ID)
+            : type == typeof(ObjectClass) ? s.Classes.Keys : type == typeof(ValueListKind) ? s.ObjTypes.Keys
+            : type == typeof(Workflow) ? s.Workflows.Select(w => w.ID) : type == typeof(StateKind) ? s.Items.Where(i => i.ValueListID == 8).Select(i => i.ID) : new int[0];
 
         public static implicit operator int(MFIdentifier identifier) => identifier?.ID ?? -1;
         public static implicit operator MFIdentifier(int id) => new MFIdentifier(id);
@@ -324,17 +328,11 @@ namespace MFiles.VAF.Configuration.Logging
 
 namespace MFiles.VAF.Configuration.Validation
 {
-    public interface IConditionalRequirement
-    {
-        string Description { get; }
-        string JsPath { get; }
-        bool IsRequired(object conf);
-    }
+    public interface IConditionalRequirement { }
 
     public class RequireWhenAttribute : Attribute
     {
-        public RequireWhenAttribute(Type requirement) { Requirement = requirement; }
-        public Type Requirement { get; }
+        public RequireWhenAttribute(Type requirement) { }
     }
 }
 

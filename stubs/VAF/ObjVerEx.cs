@@ -24,7 +24,6 @@ namespace MFiles.VAF.Common
         }
 
         public ObjVerEx(Vault vault, ObjVer objVer) : this(vault, objVer.Type, objVer.ID, objVer.Version) { }
-        public ObjVerEx(Vault vault, ObjectVersion info) : this(vault, info.ObjVer) { }
 
         public Vault Vault { get; }
         public ObjVer ObjVer { get; private set; }
@@ -187,6 +186,9 @@ namespace MFiles.VAF.Common
             ExpandPlaceholders(text, new PlaceholderTemplateSettings { HideMissingValues = hideMissingValues, UseNumericDigitGrouping = useNumericDigitGrouping }).Text;
 
         public override string ToString() => $"{Title} ({Type}-{ID}-{Version})";
+        /// <summary>Two of the same object version are equal.</summary>
+        public override bool Equals(object obj) => obj is ObjVerEx other && other.ObjVer.ToString() == ObjVer.ToString();
+        public override int GetHashCode() => ObjVer.ToString().GetHashCode();
     }
 
     public class ObjectSearchResults : ComCollection<ObjectVersion>
@@ -242,10 +244,8 @@ namespace MFiles.VAF.Common
     {
         public MFPropertyValuesBuilder(Vault vault, PropertyValues values = null)
         {
-            Vault = vault;
             Values = values?.Clone() ?? new PropertyValues();
         }
-        public Vault Vault { get; }
         public PropertyValues Values { get; }
 
         public MFPropertyValuesBuilder Add(MFIdentifier propertyDef, MFDataType dataType, object value)
@@ -262,7 +262,6 @@ namespace MFiles.VAF.Common
     {
         public MFEventHandlerType EventType { get; set; }
         public Vault Vault { get; set; }
-        public ObjVer ObjVer { get; set; }
         public ObjVerEx ObjVerEx { get; set; }
         public ValueListItem ValueListItem { get; set; }
         public int CurrentUserID { get; set; }
