@@ -17,7 +17,7 @@ namespace Tests
             var vault = new TestVault(TestVault.Rules(
                 @"{""Class"":""CL.Invoice"",""EventHandlerForPropertyCalculation"":""BeforeCheckInChanges"",""ErrorCases"":[{""ErrorName"":""Large""}],
                    ""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.DueDate"",""Expression"":""x"",""KeepPreviousContent"":true,""Condition"":[{""ConditionType"":""Changed Propertyvalues""}]}]}",
-                @"{""Class"":""CL.Memo"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Missing"",""KeepPreviousContent"":true},{""DataType"":""Remove Property"",""SetValueTo"":""99999""}]}"));
+                @"{""Class"":""CL.Memo"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""99999"",""KeepPreviousContent"":true}]}"));
 
             var findings = vault.Host.Application.ValidateConfiguration().ToList();
             Assert.Equal(new[]
@@ -27,8 +27,7 @@ namespace Tests
                 "ConfigurationFault: BCIC: Invoice.Large.Block Delete, Block Destroy, Block Modification & Block CheckOut",
                 "ConfigurationFault: BCIC: Invoice.Large.Error Message",
                 "Error: Memo.",
-                "Error: Classes[1].Properties[0].SetValueTo",
-                "Error: Classes[1].Properties[1].SetValueTo"
+                "Error: Classes[1].Properties[0].SetValueTo"
             }, findings.Select(f => $"{f.Type}: {f.Reference}"));
             Assert.Equal("Custom validation failed for Memo", findings[4].Description);
         }

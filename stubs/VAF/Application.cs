@@ -123,7 +123,8 @@ namespace MFiles.VAF.Extensions
 
     public class Frequency
     {
-        public static explicit operator Frequency(TimeSpan interval) => new Frequency();
+        public TimeSpan Interval { get; set; }
+        public static explicit operator Frequency(TimeSpan interval) => new Frequency { Interval = interval };
     }
 
     [AttributeUsage(AttributeTargets.Property)]
