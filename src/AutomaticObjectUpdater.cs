@@ -76,9 +76,9 @@ namespace PropertyCalculator
 				}
 				if(hourlyBgProcess == null)
 				{
-					// One-time rules are switched off only after a successful push. confEdited
-					// tells the caller the configuration must be saved.
-					foreach (AutomaticObjectUpdate_Confs updateRule in ObjectUpdateConfs.Where(x => x != null && !x.RecurringUpdate && x.Activated))
+					// One-time rules of this vault are switched off only after a successful push.
+					// confEdited tells the caller the configuration must be saved.
+					foreach (AutomaticObjectUpdate_Confs updateRule in ObjectUpdateConfs.Where(x => x != null && !x.RecurringUpdate && x.Activated && RunInCurrentVault(x.Vaults)))
 					{
 						updateRule.Activated = false;
 						confEdited = true;

@@ -186,10 +186,10 @@ namespace PropertyCalculator
                             if (related_val == null || operation == null || main_val == null)
                                 return false;
 
-                            // The expression is built as main value, then operator, then related
-                            // value, with no separators. For example, main "5", operator ">" and
-                            // related "3" give "5>3".
-                            if (!FulfillAdvancedConditions(out bool success, obj, main_val + operation + related_val))
+                            // The expression is built as related value, then operator, then main
+                            // value, with no separators. For example, related "5", operator ">" and
+                            // main "3" give "5>3".
+                            if (!FulfillAdvancedConditions(out bool success, obj, related_val + operation + main_val))
                             {
                                 // The out flag of FulfillAdvancedConditions is true when
                                 // evaluation threw. Only then is errors set, so a plain false
@@ -524,13 +524,11 @@ namespace PropertyCalculator
                 oldState = prevVer.GetProperty(propertyValue);
             PropertyValue newState = obj.GetProperty(propertyValue);
 
-            // When only newState is null, the IsEqual call below throws a null reference, which
-            // propagates to the caller.
             if (oldState == null && newState == null) // Both version have no property value
                 return false; // Nothing has changed.
 
-            // Do comparison between old and new value
-            return !(newState.IsEqual(oldState, EqualityCompareOptions.ConsiderEmptyAndNullTextAsEqual));
+            // Do comparison between old and new value; a property gone from the new version has changed.
+            return !(newState?.IsEqual(oldState, EqualityCompareOptions.ConsiderEmptyAndNullTextAsEqual) ?? false);
         }
 
         private static string ExpandPlaceholders(ObjVerEx obj, string advancedConditions)

@@ -93,13 +93,12 @@ namespace PropertyCalculator
         public bool DisableOptimization { get; set; }
 
         /// <summary>
-        /// The initialiser gives 30 seconds while the editor advertises a default of 120, so a
-        /// configuration that omits the value ends up with 30.
+        /// A configuration that omits the value gets the editor's default of 120.
         /// </summary>
         [DataMember(EmitDefaultValue = false)]
         [JsonConfEditor(Label = "Do not update immediately if modified in past (seconds)", DefaultValue = 120, HelpText = "Do not update object in real time if it is modified recently.")]
         [Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin)]
-        public int DisableImmediateUpdateIfModifiedIn { get; set; } = 30;
+        public int DisableImmediateUpdateIfModifiedIn { get; set; } = 120;
 
         /// <summary>
         /// Caps one run; any objects beyond this count stay queued for a later run.

@@ -126,9 +126,8 @@ namespace PropertyCalculator
         {
             if (result != null && st != null) {
                 if (st.ChangeWorkflow && st.ToAnotherWorkflow != null && st.ToAnotherWorkflow.ToState != null && st.ToAnotherWorkflow.Workflow != null) {
-                    // The workflow argument is null, so only the state is passed and the workflow
-                    // is left to follow from it.
-                    result.SetWorkflowState(null, st.ToAnotherWorkflow.ToState);
+                    // The object moves to the other workflow together with its state.
+                    result.SetWorkflowState(st.ToAnotherWorkflow.Workflow, st.ToAnotherWorkflow.ToState);
                 }
                 else if (st.ToState != null) {
                     result.SetWorkflowState(null, st.ToState);
@@ -225,7 +224,7 @@ namespace PropertyCalculator
                             new CommonCalculationSettings(vault, configuration, taskLauncher, calculatedProperty, conditionFunctionality, calculatedProperty.SetValueTo), possibleClasses);
                         if (calculation != null)
                             calculations.Add(calculation);
-                        // The calculation is validated even when it comes back null.
+                        // A null calculation gives no findings; its conditions are still validated.
                         foreach (var finding in ValidatePropertyCalculation(calculation, calculatedProperty)) {
                             MF.ValidationFinding returnFinding = new MF.ValidationFinding(
                                 finding.Type, calculatedProperty.Name + "." + finding.Reference, finding.Description);
@@ -315,7 +314,7 @@ namespace PropertyCalculator
 
         static private IEnumerable<MF.ValidationFinding> ValidatePropertyCalculation(ICalculation calculation, AutomaticValueProperty calculatedProperty)
         {
-            return calculation.Validate().Concat(ConditionFunctionality.ValidateConditions(calculatedProperty.Condition));
+            return (calculation?.Validate() ?? Enumerable.Empty<MF.ValidationFinding>()).Concat(ConditionFunctionality.ValidateConditions(calculatedProperty.Condition));
         }
 
         private void UpdateStateTransitionName(AutomaticStateTransition st)
@@ -505,7 +504,7 @@ namespace PropertyCalculator
                                 if (name != "")
                                     name += ", ";
                                 var propertyDef = propertyDefCache.GetPropertyDef(pm.TargetProperty.ID);
-                                name += propertyDef.Name;
+                                name += propertyDef?.Name;
                             }
                         }
                         if (name != "")
@@ -638,7 +637,7 @@ namespace PropertyCalculator
                 return;
             ICalculation calc = Calculation.GetCalculationFromCalculatedPropertyConfig(
                 new CommonCalculationSettings(vault, configuration, taskLauncher, prop, new ConditionFunctionality(propertyDefCache), prop.SetValueTo));
-            calc.Calculate(curObj);
+            calc?.Calculate(curObj);
         }
         #endregion
     }

@@ -124,9 +124,8 @@ namespace PropertyCalculator
             var exitCalc = false;
             if (!obj.HasValue(countDate.BaseDateOrTime))
             {
-                // An empty base clears the target; note this uses the base property's type, not
-                // the target's.
-                obj.SetProperty(SetValueTo, baseProp.DataType, null);
+                // An empty base clears the target.
+                obj.SetProperty(SetValueTo, valueProp.DataType, null);
                 return;
             }
 
@@ -137,6 +136,8 @@ namespace PropertyCalculator
             {
                 if (exitCalc)
                     break;
+                if (addTimeOrDate == null)
+                    continue;
                 // Steps run in list order and each builds on the last, so reordering them changes
                 // the result.
                 var value = 0;

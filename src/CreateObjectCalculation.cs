@@ -58,11 +58,11 @@ namespace PropertyCalculator
 
             if (this.createObjectConfs.CreateOnlyIfDoesNotExist)
             {
-                // Duplicate detection also works when only value combinations are given, because
-                // ObjectExist searches on the combination values too. That is why either list is
-                // enough.
+                // Duplicate detection also works when only value combinations are given and a
+                // separate object is made for each, because ObjectExist searches on the combination
+                // values too. That is why either list is enough.
                 if ((this.createObjectConfs.ConditionsForDuplicateDetection == null || this.createObjectConfs.ConditionsForDuplicateDetection.Count < 1) &&
-                   (this.createObjectConfs.ValueCombinationsForSeparateObjects == null || this.createObjectConfs.ValueCombinationsForSeparateObjects.Count < 1))
+                   (!this.createObjectConfs.SeparateObjectForEachValueCombination || this.createObjectConfs.ValueCombinationsForSeparateObjects == null || this.createObjectConfs.ValueCombinationsForSeparateObjects.Count < 1))
                 {
                     yield return new ValidationFinding(
                             ValidationFindingType.Error,

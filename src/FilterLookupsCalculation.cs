@@ -56,9 +56,8 @@ namespace PropertyCalculator
 
             if (getLookedUpObjects.Count < 1)
             { 
-                // An empty source clears the target; here the type is always passed as
-                // multiselect, whatever the target's own type.
-                obj.SetProperty(SetValueTo, MFDataType.MFDatatypeMultiSelectLookup, null);
+                // An empty source clears the target.
+                obj.SetProperty(SetValueTo, PropertyDefCache.GetPropertyDef(SetValueTo).DataType, null);
                 return;
             }
 

@@ -105,7 +105,8 @@ namespace PropertyCalculator
             historyConfiguration.PropertyMappings.ForEach(mapping =>
             {
                 var targetPropertyDef = PropertyDefCache.GetPropertyDef(mapping.TargetProperty);
-                obj.SetProperty(mapping.TargetProperty, targetPropertyDef.DataType, null);
+                if (targetPropertyDef != null)
+                    obj.SetProperty(mapping.TargetProperty, targetPropertyDef.DataType, null);
             });
             if (historyConfiguration.SourceVersionReference != null)
             {
@@ -304,7 +305,7 @@ namespace PropertyCalculator
                 var targetPropertyDef = PropertyDefCache.GetPropertyDef(propertyMapping.TargetProperty);
                 // In all-matching mode a single-value target just keeps the last, oldest, match;
                 // hence a warning rather than an error.
-                if (targetPropertyDef.DataType != MFDataType.MFDatatypeMultiSelectLookup &&
+                if (targetPropertyDef != null && targetPropertyDef.DataType != MFDataType.MFDatatypeMultiSelectLookup &&
                 targetPropertyDef.DataType != MFDataType.MFDatatypeMultiLineText &&
                 historyConfiguration.CopyFromAllMatchingVersions)
                 {

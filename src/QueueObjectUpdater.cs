@@ -104,6 +104,8 @@ namespace PropertyCalculator
                                     if (DateTime.ParseExact(namedValues[no].ToString(), Constants.NVS_timeFormat, new CultureInfo("en-US")) < lastmod.AddSeconds(-1))
                                     {
                                         removeKeys.Add(no);
+                                        if (indeksi >= configuration?.Settings?.RelobjSettings?.MaxNumberOfObjectsToUpdate)
+                                            break;
                                         continue;
                                     }
                                 }

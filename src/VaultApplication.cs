@@ -434,6 +434,7 @@ namespace PropertyCalculator
             catch (Exception ex)
             {
                 logger.Error(ex, $"Automatic values for configuration cannot be set.");
+                throw;
             }
         }
 

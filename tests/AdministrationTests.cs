@@ -16,7 +16,8 @@ namespace Tests
         {
             var vault = new TestVault(TestVault.Rules(
                 @"{""Class"":""CL.Invoice"",""EventHandlerForPropertyCalculation"":""BeforeCheckInChanges"",""ErrorCases"":[{""ErrorName"":""Large""}],
-                   ""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.DueDate"",""Expression"":""x"",""KeepPreviousContent"":true,""Condition"":[{""ConditionType"":""Changed Propertyvalues""}]}]}",
+                   ""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.DueDate"",""Expression"":""x"",""KeepPreviousContent"":true,""Condition"":[{""ConditionType"":""Changed Propertyvalues""}]},{""DataType"":""Unknown""},
+                     {""DataType"":""Create Object"",""CreateObject"":{""ObjectType"":""OT.Task"",""CreateOnlyIfDoesNotExist"":true,""ValueCombinationsForSeparateObjects"":[{""PropertyValuesFrom"":""PD.Customers"",""PropertyValueTo"":""PD.Customer""}]}}]}",
                 @"{""Class"":""CL.Memo"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""99999"",""KeepPreviousContent"":true}]}"));
 
             var findings = vault.Host.Application.ValidateConfiguration().ToList();
@@ -24,12 +25,15 @@ namespace Tests
             {
                 "Warning: BCIC: Invoice.Due date: Calculation.KeepPreviousContent",
                 "MissingData: BCIC: Invoice.Due date: Calculation.conditions.Changed PropValue: .PropertyValues",
+                "Error: BCIC: Invoice.Create Object: Tasks.Create Object",
                 "ConfigurationFault: BCIC: Invoice.Large.Block Delete, Block Destroy, Block Modification & Block CheckOut",
                 "ConfigurationFault: BCIC: Invoice.Large.Error Message",
                 "Error: Memo.",
                 "Error: Classes[1].Properties[0].SetValueTo"
             }, findings.Select(f => $"{f.Type}: {f.Reference}"));
-            Assert.Equal("Custom validation failed for Memo", findings[4].Description);
+            Assert.StartsWith("Create Only If Does Not Exist is set to true", findings[2].Description);
+            Assert.Equal("Custom validation failed for Memo", findings[5].Description);
+            Assert.Equal(1, vault.Create("OT.Invoice", "CL.Invoice", @"{""PD.Customer"":1}").ObjVer.ID);
         }
 
         private const string History = "{5C0A1F2E-7B3D-4E8A-9C6B-1D2E3F4A5B6C}";

@@ -60,7 +60,7 @@ namespace Tests
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.KeyCustomers"",""FilteringRules"":{""LookUpValuesFrom"":""PD.Customers"",
-                 ""Condition"":[{""ConditionType"":""Comparing to Main Object"",""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%"",""ComparingOptions"":""<="",""FromRelatedObject"":""%PROPERTY_{PD.Rating}%""}]}},
+                 ""Condition"":[{""ConditionType"":""Comparing to Main Object"",""FromRelatedObject"":""%PROPERTY_{PD.Rating}%"",""ComparingOptions"":"">="",""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%""}]}},
                 {""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.ListedCustomers"",""FilteringRules"":{
                  ""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Country"",""Operator"":""!="",""Value"":""SE""}]}}]}}]}"));
 
@@ -98,7 +98,7 @@ namespace Tests
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Values From MSLU"",""SetValueTo"":""PD.CustomerCodes"",""Expression"":""%PROPERTY_{PD.CustomerCode}% (%PROPERTY_{PD.Rating}%)"",
                  ""ValuesFromMSLU"":{""MultiselectLookup"":""PD.Customers"",""ConditionsForListedObject"":[{""ConditionType"":""Comparing to Main Object"",
-                    ""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%"",""ComparingOptions"":""<="",""FromRelatedObject"":""%PROPERTY_{PD.Rating}%""}]}},
+                    ""FromRelatedObject"":""%PROPERTY_{PD.Rating}%"",""ComparingOptions"":"">="",""FromMainObject"":""%PROPERTY_{PD.MinimumRating}%""}]}},
                 {""DataType"":""Values From MSLU"",""SetValueTo"":""PD.Countries"",""Expression"":""%PROPERTY_{PD.Country}%"",""KeepPreviousContent"":true,
                  ""ValuesFromMSLU"":{""MultiselectLookup"":""PD.Customers""}}]}"));
 
@@ -171,7 +171,7 @@ namespace Tests
             const string rollback = @"""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Rollback"",""Value"":true}]}}]";
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[
                 {""DataType"":""History"","+rollback+@",""History"":{"+approved+@",""ReplaceFiles"":true,""SourceVersionReference"":""PD.ApprovedVersion"",""ErrorText"":""No approved version."",
-                 ""PropertyMappings"":[{""SourceProperty"":""%PROPERTY_{PD.Description}%"",""TargetProperty"":""PD.Description""},{""SourceProperty"":""%PROPERTY_{PD.Amount}%"",""TargetProperty"":""PD.Quantity""}]}},
+                 ""PropertyMappings"":[{""SourceProperty"":""%PROPERTY_{PD.Description}%""},{""SourceProperty"":""%PROPERTY_{PD.Description}%"",""TargetProperty"":""PD.Description""},{""SourceProperty"":""%PROPERTY_{PD.Amount}%"",""TargetProperty"":""PD.Quantity""}]}},
                 {""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Rollback"","+rollback+@"},
                 {""DataType"":""History"",""History"":{"+approved+@",""CopyFromAllMatchingVersions"":true,""SourceVersionReference"":""PD.ApprovedVersions"",""ThrowException"":false,
                  ""PropertyMappings"":[{""SourceProperty"":""%PROPERTY_{PD.Description}%"",""TargetProperty"":""PD.ApprovalHistory""}]}}]}"));

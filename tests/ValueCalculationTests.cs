@@ -45,7 +45,7 @@ namespace Tests
         public void J4_BaseDateMovedByEachStepAndClearedByAnEmptyStepOrBase()
         {
             var vault = Vault("CL.Contract",
-                $"{{'DataType':'Count Date Or Time','SetValueTo':'PD.Reminder','CountDate':{{'BaseDateOrTime':'PD.End','DatesAndTimes':[{Step("Fixed Value", "2", "Increase", "Year")},{Step("Fixed Value", "1", "Decrease", "Month")},{Step("From Metadata", "'PD.Days'", "Increase", "Business Days")},{Step("Fixed Value", "1", "Decrease", "Day")},{Step("Fixed Value", "9", "Set", "Hour")},{Step("Fixed Value", "15", "Increase", "Minute")},{Step("Fixed Value", "30", "Set", "Second")}]}}}}");
+                $"{{'DataType':'Count Date Or Time','SetValueTo':'PD.Reminder','CountDate':{{'BaseDateOrTime':'PD.End','DatesAndTimes':[null,{Step("Fixed Value", "2", "Increase", "Year")},{Step("Fixed Value", "1", "Decrease", "Month")},{Step("From Metadata", "'PD.Days'", "Increase", "Business Days")},{Step("Fixed Value", "1", "Decrease", "Day")},{Step("Fixed Value", "9", "Set", "Hour")},{Step("Fixed Value", "15", "Increase", "Minute")},{Step("Fixed Value", "30", "Set", "Second")}]}}}}");
             var contract = vault.Create("OT.Document", "CL.Contract", "{'PD.End':'2026-03-12 20:00','PD.Days':3}");
             // 2028-03-12 less a month is Saturday 12 February; 3 business days: Wednesday 16th; less a day: Tuesday 15th.
             Assert.Equal(new DateTime(2028, 2, 15, 9, 15, 30), vault.Value(contract.ObjVer, "PD.Reminder").Value);

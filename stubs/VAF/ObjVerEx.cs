@@ -137,11 +137,11 @@ namespace MFiles.VAF.Common
             Refresh();
         }
 
-        /// <summary>Sets the state (and the workflow it belongs to, or the one given).</summary>
+        /// <summary>Sets the state, and the workflow when one is given (else the workflow stays).</summary>
         public void SetWorkflowState(MFIdentifier workflow, MFIdentifier state)
         {
             var item = Vault.Store.Items.First(i => i.ValueListID == 8 && i.ID == state);
-            SetProperty(38, MFDataType.MFDatatypeLookup, new Lookup { ObjectType = 7, Item = workflow?.ID ?? item.OwnerID });
+            if (workflow != null) SetProperty(38, MFDataType.MFDatatypeLookup, new Lookup { ObjectType = 7, Item = workflow.ID });
             SetProperty(39, MFDataType.MFDatatypeLookup, new Lookup { ObjectType = 8, Item = item.ID });
         }
 
