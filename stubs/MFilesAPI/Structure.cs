@@ -51,7 +51,6 @@ namespace MFilesAPI
         public int ID { get; set; }
         public string Name { get; set; }
         public int ValueListID { get; set; }
-        public int OwnerID { get; set; }
         public string Alias { get; set; }
     }
 

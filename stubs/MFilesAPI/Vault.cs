@@ -318,7 +318,7 @@ namespace MFilesAPI
             {
                 var added = new ValueListItem
                 {
-                    ValueListID = valueList, Name = item.Name, OwnerID = item.OwnerID, Alias = item.Alias,
+                    ValueListID = valueList, Name = item.Name, Alias = item.Alias,
                     ID = vault.Store.Items.Where(i => i.ValueListID == valueList).Select(i => i.ID).DefaultIfEmpty(0).Max() + 1
                 };
                 vault.Store.RaiseItem(added, vault);

@@ -237,7 +237,7 @@ namespace MFilesAPI
                 s.Workflows.Add(new Workflow { ID = (int)w["id"], Alias = (string)w["alias"] });
                 s.Items.Add(new ValueListItem { ValueListID = 7, ID = (int)w["id"], Name = (string)w["name"], Alias = (string)w["alias"] });
                 foreach (var st in w["states"] ?? new JArray())
-                    s.Items.Add(new ValueListItem { ValueListID = 8, ID = (int)st["id"], Name = (string)st["name"], Alias = (string)st["alias"], OwnerID = (int)w["id"] });
+                    s.Items.Add(new ValueListItem { ValueListID = 8, ID = (int)st["id"], Name = (string)st["name"], Alias = (string)st["alias"] });
             }
             void Builtin(int id, string name, MFDataType type, int list = 0) =>
                 s.PropertyDefs[id] = new PropertyDef { ID = id, Name = name, DataType = type, ValueList = list, Predefined = true };
