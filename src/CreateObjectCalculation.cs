@@ -162,9 +162,9 @@ namespace PropertyCalculator
                 // A required property counts as missing only when no configuration value sets it
                 // and no calculation in this configuration that applies to the class fills it.
                 List<PropertyDef> requiredPropDefs = PropertiesWithoutCalculatedValues(Vault, objClassId, notDefinedProperties).Select(x => this.PropertyDefCache.GetPropertyDef(x.PropertyDef)).ToList();
-                // Built-in properties are left out because the vault fills them, except ID 0,
-                // which is still reported.
-                requiredPropDefs = requiredPropDefs.Where(x => !x.Predefined || x.ID == 0).ToList();
+                // Built-in properties are left out because the vault fills them, except the name or
+                // title, which is still reported.
+                requiredPropDefs = requiredPropDefs.Where(x => !x.Predefined || x.ID == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle).ToList();
                 // Properties with an automatic value are filled by the vault, so they are not
                 // reported as missing.
                 requiredPropDefs = requiredPropDefs.Where(x => x.AutomaticValueType == MFAutomaticValueType.MFAutomaticValueTypeNone).ToList();

@@ -73,7 +73,7 @@ namespace PropertyCalculator
                 var currentNVS = vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemTypedNVS, Constants.NVS_namespace_objectupdate);
                 var oldNVS = currentNVS.Clone();
                 foreach(string object2update in _listOfObjectsToNVS)
-                    currentNVS[object2update] = DateTime.UtcNow.ToString("yyyy.MM.dd-HH.mm.ss.ffff");
+                    currentNVS[object2update] = DateTime.UtcNow.ToString(Constants.NVS_timeFormat);
                 try
                 {
                     // Fails if the storage changed after it was read, and the failure triggers a

@@ -63,7 +63,7 @@ namespace PropertyCalculator
         
         /// <summary>
         /// Narrows the cached list of all classes using only object type status conditions and
-        /// class property (100) conditions; every other condition is ignored, so the result can
+        /// class property conditions; every other condition is ignored, so the result can
         /// include classes the full search would never match. A null condition set returns every
         /// class.
         /// </summary>
@@ -76,8 +76,8 @@ namespace PropertyCalculator
             
             var searches = searchCond.ToApiObject(vault).Cast<SearchCondition>().ToList();
             var statusConditions = searches.Where(x => x.Expression.Type == MFExpressionType.MFExpressionTypeStatusValue).Where(y => y.Expression.DataStatusValueType == MFStatusType.MFStatusTypeObjectTypeID).ToList();
-            // Property 100 is the built-in class property, so these conditions filter by class ID.
-            var classConditions = searches.Where(x => x.Expression.Type == MFExpressionType.MFExpressionTypePropertyValue).Where(y => y.Expression.DataPropertyValuePropertyDef == 100).ToList();
+            // The built-in class property holds the class ID, so these conditions filter by class ID.
+            var classConditions = searches.Where(x => x.Expression.Type == MFExpressionType.MFExpressionTypePropertyValue).Where(y => y.Expression.DataPropertyValuePropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass).ToList();
             
             if (statusConditions != null && statusConditions.Count > 0)
             {

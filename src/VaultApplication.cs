@@ -242,16 +242,16 @@ namespace PropertyCalculator
 
 
         /// <summary>
-        /// The event types are given as raw numbers. This one handler runs for all of them and
-        /// decides from env what needs recalculating.
+        /// This one handler runs for all of these event types and decides from env what needs
+        /// recalculating.
         /// </summary>
-        [EventHandler((MFEventHandlerType)12)]
-        [EventHandler((MFEventHandlerType)31)]
-        [EventHandler((MFEventHandlerType)10)]
-        [EventHandler((MFEventHandlerType)67)]
-        [EventHandler((MFEventHandlerType)4)]
-        [EventHandler((MFEventHandlerType)28)]
-        [EventHandler((MFEventHandlerType)6)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDestroyObject)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDestroyObjectVersion)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDeleteObject)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChanges)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckOut)]
         public void EventActions(EventHandlerEnvironment env)
         {
             UpdateInternalClassesCacheIfNeeded();
@@ -262,7 +262,7 @@ namespace PropertyCalculator
             coreFunctionality.ValueUpdateNeeded(env);
         }
 
-        [EventHandler((MFEventHandlerType)20)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewValueListItem)]
         public void ValueListItemValidation(EventHandlerEnvironment env)
         {
             if (Configuration?.ValuelistOperations?.ValuelistValidation != null)
