@@ -189,12 +189,12 @@ namespace PropertyCalculator
                             // The expression is built as related value, then operator, then main
                             // value, with no separators. For example, related "5", operator ">" and
                             // main "3" give "5>3".
-                            if (!FulfillAdvancedConditions(out bool success, obj, related_val + operation + main_val))
+                            if (!FulfillAdvancedConditions(out bool comparisonErrors, obj, related_val + operation + main_val))
                             {
                                 // The out flag of FulfillAdvancedConditions is true when
                                 // evaluation threw. Only then is errors set, so a plain false
                                 // result does not count as an error.
-                                if (success)
+                                if (comparisonErrors)
                                     errors = true;
                                 return false; // Not Fulfilled
                             }
@@ -206,9 +206,9 @@ namespace PropertyCalculator
                             if (condition == null)
                                 return false;
 
-                            if (!FulfillAdvancedConditions(out bool success2, obj, condition))
+                            if (!FulfillAdvancedConditions(out bool conditionErrors, obj, condition))
                             {
-                                if (success2)
+                                if (conditionErrors)
                                     errors = true;
                                 return false; // Not Fulfilled
                             }

@@ -16,7 +16,7 @@ namespace PropertyCalculator
         public class EventHandlerTypes
         {
             public const string BeforeCheckInChanges = "BeforeCheckInChanges";
-            public const string BeforeCheckIChangesFinalize = "BeforeCheckInChangesFinalize";
+            public const string BeforeCheckInChangesFinalize = "BeforeCheckInChangesFinalize";
         }
     }
 }

@@ -632,8 +632,7 @@ namespace PropertyCalculator
             if (env == null || prop == null)
                 return;
             MFiles.VAF.Common.ObjVerEx curObj = env.ObjVerEx;
-            bool checkConditions;
-            if (!ConditionFunctionality.CheckConditions(out checkConditions, curObj, prop.Condition))
+            if (!ConditionFunctionality.CheckConditions(out _, curObj, prop.Condition))
                 return;
             ICalculation calc = Calculation.GetCalculationFromCalculatedPropertyConfig(
                 new CommonCalculationSettings(vault, configuration, taskLauncher, prop, new ConditionFunctionality(propertyDefCache), prop.SetValueTo));

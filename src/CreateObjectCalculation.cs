@@ -23,7 +23,7 @@ namespace PropertyCalculator
         /// is known only at run time.
         /// </summary>
         private const int UnlinkedExpressionObjectClassID = -1;
-        private const int ConstantExpressionObjectClassID = -2;
+        private const int NonConstantExpressionObjectClassID = -2;
 
         private readonly CreateObjectsCalculationConfig createObjectConfs;
         private readonly bool keepPreviousContent;
@@ -136,7 +136,7 @@ namespace PropertyCalculator
             // Class wins.
             int objClassId = FindObjectClass(this.createObjectConfs);
 
-            if (objClassId == ConstantExpressionObjectClassID)
+            if (objClassId == NonConstantExpressionObjectClassID)
             {
                 yield return new ValidationFinding(
                             ValidationFindingType.Suggestion,
@@ -397,7 +397,7 @@ namespace PropertyCalculator
             {
                 if(cond.ValueType != PropertyConditionValueType.Constant.ToString())
                 {
-                    return ConstantExpressionObjectClassID;
+                    return NonConstantExpressionObjectClassID;
                 }
                 else if(cond.StaticValue != null && cond.StaticValue.TypedValue != null && cond.StaticValue.TypedValue.Value != null)
                 {

@@ -32,9 +32,8 @@ namespace PropertyCalculator
             }
 
             {
-                // The flag is named as if it meant valid, but it becomes true only when the
-                // culture lookup throws, so true here means the language is invalid.
-                var languageIsValid = false;
+                // True only when the culture lookup throws.
+                var languageIsInvalid = false;
                 try
                 {
                     // An empty Language is accepted and means the invariant culture is used for
@@ -44,10 +43,10 @@ namespace PropertyCalculator
                 }
                 catch (CultureNotFoundException)
                 {
-                    languageIsValid = true;
+                    languageIsInvalid = true;
                 }
 
-                if (languageIsValid)
+                if (languageIsInvalid)
                     yield return new ValidationFinding(
                     ValidationFindingType.Error,
                     "Language",

@@ -64,8 +64,7 @@ namespace PropertyCalculator
             ILookups outputList = new Lookups();
             foreach (var getLookedUpObjectIfExists in getLookedUpObjects)
             {
-                bool conditionsAreMet;
-                if(getLookedUpObjectIfExists != null && ConditionFunctionality.CheckConditions(out conditionsAreMet , getLookedUpObjectIfExists, filteringRules.Condition, obj))
+                if(getLookedUpObjectIfExists != null && ConditionFunctionality.CheckConditions(out _, getLookedUpObjectIfExists, filteringRules.Condition, obj))
                 {
                     var lookup = new Lookup()
                     {

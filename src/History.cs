@@ -32,8 +32,7 @@ namespace PropertyCalculator
             // every matching version contributes, newest first.
             while (prevVersion != null)
             {
-                var conditionsActive = false;
-                var conditionsFound = ConditionFunctionality.CheckConditions(out conditionsActive, prevVersion, historyConfiguration.ConditionsForSourceVersion);
+                var conditionsFound = ConditionFunctionality.CheckConditions(out _, prevVersion, historyConfiguration.ConditionsForSourceVersion);
                 if (conditionsFound)
                 {
                     matchFound = true;

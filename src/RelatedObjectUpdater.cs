@@ -96,7 +96,7 @@ namespace PropertyCalculator
 
             ObjVerEx obj = env.ObjVerEx;
 
-            if (!ConditionFunctionality.CheckConditions(out bool ok, obj, conf.Condition))
+            if (!ConditionFunctionality.CheckConditions(out _, obj, conf.Condition))
                 return;
 
             List<ObjVerEx> refs;
@@ -135,7 +135,7 @@ namespace PropertyCalculator
             {
                 // Each candidate is checked with the triggering object passed in, so its
                 // conditions can refer to values on that object.
-                if (ConditionFunctionality.CheckConditions(out bool confirmed, r, conf.RelatedObject.Condition, obj))
+                if (ConditionFunctionality.CheckConditions(out _, r, conf.RelatedObject.Condition, obj))
                     trueRefs.Add(r);
             }
 

@@ -235,7 +235,7 @@ namespace PropertyCalculator
                         // advanced condition and that result is searched for.
                         if (bools.Count < 1)
                         {
-                            var fulfilled = ConditionFunctionality.FulfillAdvancedConditions(out bool ok, obj, expanded.Text);
+                            var fulfilled = ConditionFunctionality.FulfillAdvancedConditions(out _, obj, expanded.Text);
                             return CreateSearchCondition(property.ID, property.DataType, fulfilled);
                         }
                         foreach (bool b in bools)

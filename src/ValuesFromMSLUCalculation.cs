@@ -110,14 +110,8 @@ namespace PropertyCalculator
 
             foreach (ObjVerEx multiLookupItem in multiLookups)
             {
-                bool conditionCheckWasSuccess;
-                bool conditionsAreMet;
-                // The return value is used; conditionsAreMet is ignored here, so what decides
-                // inclusion is CheckConditions' result.
-                conditionCheckWasSuccess = ConditionFunctionality.CheckConditions(out conditionsAreMet,
-                                multiLookupItem, valuesFromMSLU.ConditionsForListedObject, obj);
-
-                if (conditionCheckWasSuccess)
+                if (ConditionFunctionality.CheckConditions(out _,
+                                multiLookupItem, valuesFromMSLU.ConditionsForListedObject, obj))
                 {
                     // Passing true appends each result instead of replacing it, so results
                     // accumulate across the loop; addNewValuesToBeginning decides the side.
