@@ -123,7 +123,6 @@ namespace PropertyCalculator
 				// Conditions check
 				if (updaterule.FilteringConditions != null && updaterule.FilteringConditions.Count > 0)
 				{
-					ConditionFunctionality _conditionFunctionality = new ConditionFunctionality(PropertyDefCache.GetCache(vault));
 					// Only evaluation errors are counted, not objects that simply fail the
 					// conditions. On the sixth error the rule is abandoned and nothing is queued.
 					int conditionErrorCounter = 0; // if there are more than 5 errors, show error and return

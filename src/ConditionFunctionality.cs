@@ -43,13 +43,12 @@ namespace PropertyCalculator
                     // Each finding is re-issued with its reference prefixed by the condition name,
                     // so a finding for "PropertyValues" on condition "X" reports as
                     // "conditions.X.PropertyValues".
-                    foreach (ValidationFinding i in ValidateCondition(cond, related_object))
+                    foreach (ValidationFinding finding in ValidateCondition(cond, related_object))
                     {
-                        ValidationFinding j = new ValidationFinding(
-                            i.Type,
-                            $"conditions.{cond.Name}.{i.Reference}",
-                            i.Description);
-                        yield return j;
+                        yield return new ValidationFinding(
+                            finding.Type,
+                            $"conditions.{cond.Name}.{finding.Reference}",
+                            finding.Description);
                     }
                 }
             }

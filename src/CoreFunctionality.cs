@@ -212,8 +212,7 @@ namespace PropertyCalculator
         {
             // The class is only required for non-custom groups.
             if (!group.CustomGroup && group.Class == null) {
-                MF.ValidationFinding finding = new MF.ValidationFinding(MF.ValidationFindingType.Error, "Class", "Class cannot be empty.");
-                yield return finding;
+                yield return new MF.ValidationFinding(MF.ValidationFindingType.Error, "Class", "Class cannot be empty.");
             }
             var possibleClasses = SearchFunctionality.FindPossibleClasses(vault, group);
             var calculations = new List<ICalculation>();
@@ -226,9 +225,8 @@ namespace PropertyCalculator
                             calculations.Add(calculation);
                         // A null calculation gives no findings; its conditions are still validated.
                         foreach (var finding in ValidatePropertyCalculation(calculation, calculatedProperty)) {
-                            MF.ValidationFinding returnFinding = new MF.ValidationFinding(
+                            yield return new MF.ValidationFinding(
                                 finding.Type, calculatedProperty.Name + "." + finding.Reference, finding.Description);
-                            yield return returnFinding;
                         }
                     }
                 }
@@ -238,9 +236,8 @@ namespace PropertyCalculator
                 foreach (ErrorCases errorCase in group.ErrorCases) {
                     if (errorCase != null) {
                         foreach (var finding in RiseErrorMessage.ValidateErrorCase(errorCase)) {
-                            MF.ValidationFinding returnFinding = new MF.ValidationFinding(
+                            yield return new MF.ValidationFinding(
                                 finding.Type, errorCase.ErrorName + "." + finding.Reference, finding.Description);
-                            yield return returnFinding;
                         }
                     }
                 }
@@ -250,9 +247,8 @@ namespace PropertyCalculator
                 foreach (RelatedObjectsToUpdate objectToUpdate in group.ObjectsToUpdate) {
                     if (objectToUpdate != null) {
                         foreach (var finding in RelatedObjectUpdater.ValidateRelatedObjectsToUpdate(objectToUpdate)) {
-                            MF.ValidationFinding returnFinding = new MF.ValidationFinding(
+                            yield return new MF.ValidationFinding(
                                 finding.Type, objectToUpdate.Name + "." + finding.Reference, finding.Description);
-                            yield return returnFinding;
                         }
                     }
                 }
@@ -263,13 +259,12 @@ namespace PropertyCalculator
         // Handles the OnPropertyValueUpdateNeeded
         public void ValueUpdateNeeded(MFiles.VAF.Common.EventHandlerEnvironment env)
         {
-            var conf = this.configuration;
             ObjectsToUpdate otu = new ObjectsToUpdate();
-            if (conf.Classes != null) {
+            if (configuration.Classes != null) {
                 // Snapshot of the values as they were before any rule ran, used below to detect
                 // whether anything changed.
                 PropertyValues propValuesOrigDataLayerStatus = env.ObjVerEx.Properties.Clone();
-                foreach (ClassWithCalculatedProperties cl in conf.Classes) {
+                foreach (ClassWithCalculatedProperties cl in configuration.Classes) {
                     // A non-custom group applies only to objects of its own class. A custom group
                     // applies when it has no group conditions or its conditions match. A matching
                     // group is handled once per event.
@@ -335,9 +330,7 @@ namespace PropertyCalculator
                         return;
                     }
 
-                    string fromS = from.Name;
-                    string toS = to.Name;
-                    st.Name = fromS + " -> " + toS;
+                    st.Name = from.Name + " -> " + to.Name;
                 }
                 catch (Exception) {}
             }

@@ -82,10 +82,9 @@ namespace PropertyCalculator
                         continue;
                     foreach (var result in ValidateAddedDateTimes(add))
                     {
-                        var resultForListing = new ValidationFinding(result.Type,
+                        yield return new ValidationFinding(result.Type,
                             "AddeDateOrTime." + result.Reference,
                             result.Description);
-                        yield return resultForListing;
                     }
                 }
             }

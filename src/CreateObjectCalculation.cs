@@ -613,10 +613,10 @@ namespace PropertyCalculator
                 foreach (var propertyCondition in createObjectConfs.ConditionsForDuplicateDetection)
                 {
                     var condition = new SearchFunctionality(this.PropertyDefCache).CreatePropertyCondition(propertyCondition, obj);
-                    var props2 = this.PropertyDefCache.GetPropertyDef(condition.Expression.DataPropertyValuePropertyDef);
+                    var propertyDef = this.PropertyDefCache.GetPropertyDef(condition.Expression.DataPropertyValuePropertyDef);
                     // The search condition is reused as a value source: the property it filters on
                     // receives the value it compares with.
-                    propertyValuesBuilder.Add(props2.ID, props2.DataType, condition.TypedValue.Value);
+                    propertyValuesBuilder.Add(propertyDef.ID, propertyDef.DataType, condition.TypedValue.Value);
                 }
                 this.Logger?.Debug($"ConditionsForDuplicateDetection properties succesfully resolved. ");
             }
@@ -626,8 +626,8 @@ namespace PropertyCalculator
                 foreach (var propertyCondition in createObjectConfs.OtherPropertyValues)
                 {
                     var condition = new SearchFunctionality(this.PropertyDefCache).CreatePropertyCondition(propertyCondition, obj);
-                    var props2 = this.PropertyDefCache.GetPropertyDef(condition.Expression.DataPropertyValuePropertyDef);
-                    propertyValuesBuilder.Add(props2.ID, props2.DataType, condition.TypedValue.Value);
+                    var propertyDef = this.PropertyDefCache.GetPropertyDef(condition.Expression.DataPropertyValuePropertyDef);
+                    propertyValuesBuilder.Add(propertyDef.ID, propertyDef.DataType, condition.TypedValue.Value);
 
                 }
                 this.Logger?.Debug($"OtherPropertyValues succesfully resolved. ");
@@ -643,7 +643,7 @@ namespace PropertyCalculator
             }
             else
             {
-                return new List<int> { (obj.Vault.ObjectOperations.CreateNewObjectExQuick((int)createObjectConfs.ObjectType, propertyValuesBuilder.Values)) };
+                return new List<int> { obj.Vault.ObjectOperations.CreateNewObjectExQuick((int)createObjectConfs.ObjectType, propertyValuesBuilder.Values) };
             }
         }
 

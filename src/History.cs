@@ -4,7 +4,6 @@ using MFilesAPI;
 using MFiles.VAF;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
-using PropertyCalculator;
 
 namespace PropertyCalculator
 {
@@ -208,8 +207,7 @@ namespace PropertyCalculator
                     break;
                 case MFDataType.MFDatatypeLookup:
                     case MFDataType.MFDatatypeMultiSelectLookup:
-                    System.Collections.Generic.IEnumerable<MFilesAPI.Lookup> lookupList = null;
-                    lookupList = sourceVersion.ExpandPlaceholders(sourceProperty).GetExpandedValues<Lookup>();
+                    var lookupList = sourceVersion.ExpandPlaceholders(sourceProperty).GetExpandedValues<Lookup>();
                     var lookups = new Lookups();
                     if (lookupList != null && lookupList.Count() != 0)
                     {

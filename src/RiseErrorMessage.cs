@@ -58,12 +58,9 @@ namespace PropertyCalculator
                 // its own line.
                 string errorsFound = cl.GeneralErrorMessage;
                 bool wasError = false;
-                foreach (ErrorCases test in cl.ErrorCases)
+                foreach (ErrorCases errorCase in cl.ErrorCases)
                 {
-                    string result = "";
-
-                    // New Value
-                    result = CheckIfError(env, test);
+                    string result = CheckIfError(env, errorCase);
 
                     if (result != "")
                     {

@@ -73,10 +73,7 @@ namespace PropertyCalculator
                     logger.Error($"Configuration cannot be saved to object in vault. Given GUID does not exist.");
                     return;
                 }
-                int objID1 = objID.ID;
-                int objType = objID.Type;
-
-                ObjVerEx confObject = new ObjVerEx(vault, objType, objID1);
+                ObjVerEx confObject = new ObjVerEx(vault, objID.Type, objID.ID);
 
                 try
                 {

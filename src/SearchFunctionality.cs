@@ -152,7 +152,7 @@ namespace PropertyCalculator
         {
             var searchConditions = new List<SearchCondition>();
             PropertyDef propertydef = propertyDefCache.GetPropertyDef((int) property);
-            var parts = ((ExpandedPlaceholderTemplate) obj.ExpandPlaceholders(value, CreatePlaceholderTemplateSettings())).Text.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var parts = obj.ExpandPlaceholders(value, CreatePlaceholderTemplateSettings()).Text.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
             parts.ForEach(v => {
                 switch (propertydef.DataType)
                 {
@@ -161,7 +161,7 @@ namespace PropertyCalculator
                     case MFDataType.MFDatatypeInteger:
                     case MFDataType.MFDatatypeFloating:
                     case MFDataType.MFDatatypeInteger64:
-                        searchConditions.Add(CreateSearchCondition((MFIdentifier) propertydef.ID, propertydef.DataType, v));
+                        searchConditions.Add(CreateSearchCondition(propertydef.ID, propertydef.DataType, v));
                         break;
                 }
             });
@@ -173,7 +173,7 @@ namespace PropertyCalculator
             var lookup = new Lookup() { ObjectType = obj.Type, Item = obj.ID };
             // The key -1 adds the lookup at the end of the collection.
             var lookups = new Lookups() { { -1, lookup } };
-            return CreateSearchConditionLU((MFIdentifier) propertydef.ID, lookups);
+            return CreateSearchConditionLU(propertydef.ID, lookups);
         }
 
         /// <summary>
@@ -205,8 +205,7 @@ namespace PropertyCalculator
                 case MFDataType.MFDatatypeInteger:
                 case MFDataType.MFDatatypeFloating:
                 case MFDataType.MFDatatypeInteger64:
-                    string sValue = expanded.Text;
-                    return CreateSearchCondition(property.ID, property.DataType, sValue);
+                    return CreateSearchCondition(property.ID, property.DataType, expanded.Text);
                 case MFDataType.MFDatatypeDate:
                 case MFDataType.MFDatatypeTime:
                 case MFDataType.MFDatatypeTimestamp:

@@ -16,7 +16,7 @@ namespace PropertyCalculator
         {
             try
             {
-                Guid guidOutput = Guid.Parse(text);
+                Guid.Parse(text);
                 return true;
             }
             catch (Exception)

@@ -315,8 +315,7 @@ namespace PropertyCalculator
 
                         foreach (ValidationFinding vf in validationFindings)
                         {
-                            ValidationFinding vf2 = new ValidationFinding(vf.Type, $"{group.Name}.{vf.Reference}", vf.Description);
-                            yield return vf2;
+                            yield return new ValidationFinding(vf.Type, $"{group.Name}.{vf.Reference}", vf.Description);
                         }
                     }
                 }
