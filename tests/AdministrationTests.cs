@@ -12,7 +12,7 @@ namespace Tests
     public class AdministrationTests
     {
         [Fact]
-        public void J26_GivesEachGroupsFindingsByNameThenTheFrameworks()
+        public void GivesEachGroupsFindingsByNameThenTheFrameworks()
         {
             var vault = new TestVault(TestVault.Rules(
                 @"{""Class"":""CL.Invoice"",""EventHandlerForPropertyCalculation"":""BeforeCheckInChanges"",""ErrorCases"":[{""ErrorName"":""Large""}],
@@ -39,7 +39,7 @@ namespace Tests
         private const string History = "{5C0A1F2E-7B3D-4E8A-9C6B-1D2E3F4A5B6C}";
 
         [Fact]
-        public void J27_StoresTheRenamedConfigurationRunsOneOffRulesAndWritesTheHistory()
+        public void StoresTheRenamedConfigurationRunsOneOffRulesAndWritesTheHistory()
         {
             var vault = new TestVault("{}");
             var configuration = $@"{{""Settings"":{{""ConfHistory"":{{""Activated"":true,""ObjGUID"":""{History}""}}}},

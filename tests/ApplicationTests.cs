@@ -6,7 +6,7 @@ namespace Tests
     public class ApplicationTests
     {
         [Fact]
-        public void J1_StartsAndPutsTheStoredConfigurationInForce()
+        public void StartsAndPutsTheStoredConfigurationInForce()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Invoice"",""Properties"":[{""DataType"":""Calculate Expression"",""SetValueTo"":""PD.Total"",""Expression"":""%PROPERTY_{PD.Amount}% * 2""}]}"));
             Assert.Contains(LogManager.Lines, l => l.Contains("PropertyCalculator started") && l.Contains("Demo Vault"));

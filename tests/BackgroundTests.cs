@@ -18,7 +18,7 @@ namespace Tests
             v.Create("OT.Invoice", "CL.Invoice", $@"{{""PD.Customer"":{customer},""PD.Amount"":{amount},""38"":""WF.Approval"",""39"":""{state}""{more}}}");
 
         [Fact]
-        public void J21_RelatedObjectsAreUpdatedAtOnceOrQueued()
+        public void RelatedObjectsAreUpdatedAtOnceOrQueued()
         {
             var v = new TestVault(Conf(@"""DisableImmediateUpdateIfModifiedIn"":1",
                 $@"{{""Class"":""CL.Invoice"",""Properties"":[{Country}],""ObjectsToUpdate"":[{{""Condition"":[{{""ConditionType"":""Changed Propertyvalues"",""PropertyValues"":[""PD.Customer""]}}],
@@ -46,7 +46,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J21_RecentlyModifiedRelatedObjectIsQueuedInstead()
+        public void RecentlyModifiedRelatedObjectIsQueuedInstead()
         {
             var v = new TestVault(Conf("", $@"{{""Class"":""CL.Invoice"",""ObjectsToUpdate"":[{{""RelatedObject"":{{""ReferenceType"":""Direct"",""ReferenceProperty"":""PD.Customer""}},""UpdateImmediately"":true}}]}}"));
             Invoice(v, 1, 50);
@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J22_RecurringRulesQueueWhatTheyFindAndFilter()
+        public void RecurringRulesQueueWhatTheyFindAndFilter()
         {
             var v = new TestVault(Conf("", "", @"{""AutomaticObjectUpdates"":[
                 {""Activated"":true,""RecurringUpdate"":true,""ObjectType"":""OT.Invoice"",""Conditions"":{""Conditions"":[{""Property"":""PD.Amount"",""Operator"":"">"",""Value"":100}]},
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J23_QueueIsSavedSkippedKeptOrDroppedAtMostMaxARun()
+        public void QueueIsSavedSkippedKeptOrDroppedAtMostMaxARun()
         {
             var v = new TestVault(Conf(@"""MaxNumberOfObjectsToUpdate"":3", $@"{{""Class"":""CL.Invoice"",""Properties"":[{Country}]}},{{""Class"":""CL.Customer"",{Indirect}}}}}]}}"));
             for (int i = 0; i < 4; i++) Invoice(v, 3, 10);
@@ -96,7 +96,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J24_StateTransitionsMoveMatchingObjects()
+        public void StateTransitionsMoveMatchingObjects()
         {
             var v = new TestVault(Conf("", "", @"{""StateTransitions"":{""Activated"":true,""Workflows"":[{""Workflow"":""WF.Approval"",""ObjectTypes"":[""OT.Invoice""],""AutomaticStateTransitions"":[
                 {""FromState"":""WFS.Draft"",""ToState"":""WFS.Approved"",""Conditions"":{""Conditions"":[{""Property"":""PD.Amount"",""Operator"":"">"",""Value"":100}]}},

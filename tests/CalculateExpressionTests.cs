@@ -10,7 +10,7 @@ namespace Tests
             $@"{{""DataType"":""Calculate Expression"",""SetValueTo"":""{target}""{(expression == null ? "" : $@",""Expression"":""{expression}""")}{extra}}}";
 
         [Fact]
-        public void J2_SetsEveryTargetTypeFromTheExpandedExpression()
+        public void SetsEveryTargetTypeFromTheExpandedExpression()
         {
             var vault = new TestVault(TestVault.Rules($@"{{""Class"":""CL.Invoice"",""Properties"":[
                 {Rule("PD.Total", "%PROPERTY_{PD.Amount}% * %PROPERTY_{PD.Quantity}%")},

@@ -8,7 +8,7 @@ namespace Tests
             $@"{{{head},""Properties"":[{{""DataType"":""Calculate Expression"",""SetValueTo"":""{target}"",""Expression"":""{expression}"",""KeepPreviousContent"":true}}]}}";
 
         [Fact]
-        public void J19_GroupsRunForTheirClassConditionsAndEvent()
+        public void GroupsRunForTheirClassConditionsAndEvent()
         {
             var vault = new TestVault(TestVault.Rules(
                 Group(@"""Class"":""CL.Invoice""", "PD.Notes", "finalize"),

@@ -11,7 +11,7 @@ namespace Tests
         private static string Lines(params string[] lines) => string.Join(Environment.NewLine, lines);
 
         [Fact]
-        public void J18_RuleConditionsDecideWhichRulesRun()
+        public void RuleConditionsDecideWhichRulesRun()
         {
             const string large = @"""BasicConditions"":{""Conditions"":[{""Property"":""PD.Amount"",""Operator"":"">"",""Value"":100}]}";
             const string title = @"""Value"":""%PROPERTY_0%"",""RegExp"":""^INV-\\d+$""";

@@ -11,7 +11,7 @@ namespace Tests
         private static string Blocked(string message) => "blocked: Invoice rules:" + Environment.NewLine + message + Environment.NewLine;
 
         [Fact]
-        public void J20_ErrorCasesBlockTheOperationsTheirFlagsName()
+        public void ErrorCasesBlockTheOperationsTheirFlagsName()
         {
             var vault = new TestVault(TestVault.Rules($@"{{""Class"":""CL.Invoice"",""GeneralErrorMessage"":""Invoice rules:"",""ErrorCases"":[
                 {Case("%PROPERTY_0% is over 1000.", @"""BlockDelete"":true", @"{""Property"":""PD.Amount"",""Operator"":"">"",""Value"":1000}")},

@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_GroupingLevelRunsItsNestedRulesInOrderWhereTheirConditionsHold()
+        public void GroupingLevelRunsItsNestedRulesInOrderWhereTheirConditionsHold()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Grouping Level"",""GroupName"":""Outer"",
@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_FilterLookupValuesKeepsTheReferencedObjectsThatPassTheCondition()
+        public void FilterLookupValuesKeepsTheReferencedObjectsThatPassTheCondition()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Filter Lookup Values"",""SetValueTo"":""PD.KeyCustomers"",""FilteringRules"":{""LookUpValuesFrom"":""PD.Customers"",
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_OrderLookupValuesOrdersByTheExpandedTextAndKeepsTheFirst()
+        public void OrderLookupValuesOrdersByTheExpandedTextAndKeepsTheFirst()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Order Lookup Values"",""SetValueTo"":""PD.CustomersByName"",""LookupOrdering"":{""LookUpValuesFrom"":""PD.Customers"",""OrderBy"":""%PROPERTY_{PD.CustomerCode}%""}},
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_ValuesFromMSLUAccumulatesTheExpressionOfEachListedObjectThatPasses()
+        public void ValuesFromMSLUAccumulatesTheExpressionOfEachListedObjectThatPasses()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Values From MSLU"",""SetValueTo"":""PD.CustomerCodes"",""Expression"":""%PROPERTY_{PD.CustomerCode}% (%PROPERTY_{PD.Rating}%)"",
@@ -112,7 +112,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_SearchObjectsAddsTheFoundObjectsOfTheTargetsType()
+        public void SearchObjectsAddsTheFoundObjectsOfTheTargetsType()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.Project"",""Properties"":[
                 {""DataType"":""Search Objects"",""SetValueTo"":""PD.LocalCustomers"",""SearchObjects"":{""PropertyConditions"":[
@@ -148,7 +148,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J17_FileOperationAddsTheExpandedPrefixAndPostfixToFileTitles()
+        public void FileOperationAddsTheExpandedPrefixAndPostfixToFileTitles()
         {
             var vault = new TestVault(TestVault.Rules(@"{""Class"":""CL.ProjectDocument"",""Properties"":[{""DataType"":""File Operation""},
                 {""DataType"":""File Operation"",""FileOperation"":{""Prefix"":""%PROPERTY_{PD.Project}.PROPERTY_{PD.ProjectCode}%-"",""Postfix"":""_draft""}},
@@ -165,7 +165,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J16_HistoryCopiesValuesAndFilesFromMatchingPreviousVersions()
+        public void HistoryCopiesValuesAndFilesFromMatchingPreviousVersions()
         {
             const string approved = @"""ConditionsForSourceVersion"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""39"",""Value"":""WFS.Approved""}]}}]";
             const string rollback = @"""Condition"":[{""ConditionType"":""Basic Conditions"",""BasicConditions"":{""Conditions"":[{""Property"":""PD.Rollback"",""Value"":true}]}}]";
@@ -198,7 +198,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J14_CreateObjectCreatesNewObjectsCopiesAndBackgroundObjects()
+        public void CreateObjectCreatesNewObjectsCopiesAndBackgroundObjects()
         {
             const string taskClass = @"{""SetValueTo"":""100"",""ValueType"":""Constant"",""StaticValue"":{""TypedValue"":{""DataType"":""Lookup"",""ValueList"":""1"",""Value"":""CL.Task""}}}";
             const string pointToProject = @"{""SetValueTo"":""PD.Project"",""ValueType"":""PointToCurrentObject""}";

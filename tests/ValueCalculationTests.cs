@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J3, J4, J7, J9, J11, J12, J15 and their validation. Rules and properties are written in JSON with single quotes.</summary>
+    /// <summary>Period Length, Count Date Or Time, Pick Substring, Remove Property, Set Static Values, Send Email, Convert Date and their validation. Rules and properties are written in JSON with single quotes.</summary>
     public class ValueCalculationTests
     {
         private static TestVault Vault(string cls, params string[] rules) =>
@@ -24,7 +24,7 @@ namespace Tests
             vault.Run($"{{'op':'modify','type':'OT.Document','id':{obj.ObjVer.ID},'properties':{properties}}}");
 
         [Fact]
-        public void J3_PeriodLengthInItsUnitPlusModifierAndClearedByAnEmptyDate()
+        public void PeriodLengthInItsUnitPlusModifierAndClearedByAnEmptyDate()
         {
             var vault = Vault("CL.Contract", Period("PD.PeriodDays", "Day", ",'Modifier':1"), Period("PD.PeriodHours", "Hour"),
                 Period("PD.PeriodSeconds", "Second"), Period("PD.PeriodOther", "Minute"), Period("PD.Rating", "Week"));
@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_BaseDateMovedByEachStepAndClearedByAnEmptyStepOrBase()
+        public void BaseDateMovedByEachStepAndClearedByAnEmptyStepOrBase()
         {
             var vault = Vault("CL.Contract",
                 $"{{'DataType':'Count Date Or Time','SetValueTo':'PD.Reminder','CountDate':{{'BaseDateOrTime':'PD.End','DatesAndTimes':[null,{Step("Fixed Value", "2", "Increase", "Year")},{Step("Fixed Value", "1", "Decrease", "Month")},{Step("From Metadata", "'PD.Days'", "Increase", "Business Days")},{Step("Fixed Value", "1", "Decrease", "Day")},{Step("Fixed Value", "9", "Set", "Hour")},{Step("Fixed Value", "15", "Increase", "Minute")},{Step("Fixed Value", "30", "Set", "Second")}]}}}}");
@@ -59,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_PiecesPickedInOrderWithRemovalAndNoMatchRefusedOrLogged()
+        public void PiecesPickedInOrderWithRemovalAndNoMatchRefusedOrLogged()
         {
             string Pick(string inError) =>
                 $@"{{'DataType':'Pick Substring','PickSubstring':{{'PickSubstringsFrom':'%PROPERTY_{{PD.Reference}}%','RemoveSubstringFromMainString':true,'InErrorCase':'{inError}','ErrorMessageForUser':'Bad reference.','SubStrings':[
@@ -81,7 +81,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_PropertyRemovedWhenPresent()
+        public void PropertyRemovedWhenPresent()
         {
             var vault = Vault("CL.Request", "{'DataType':'Remove Property','SetValueTo':'PD.DraftNote'}");
             var withNote = vault.Create("OT.Document", "CL.Request", "{'PD.Reference':'A','PD.DraftNote':'call back'}");
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_FixedValuesAddedAppendedOrOverwrittenAfterClearingUnlessKept()
+        public void FixedValuesAddedAppendedOrOverwrittenAfterClearingUnlessKept()
         {
             var vault = Vault("CL.Request",
                 Static("PD.Countries", "{'DataType':'MultiSelectLookup','ValueList':'VL.Country','Value':['SE']}", true),
@@ -112,7 +112,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J12_MailSentOnlyWhenAllowedAndStatusSet()
+        public void MailSentOnlyWhenAllowedAndStatusSet()
         {
             string Mail(string allowed, string to) =>
                 $"{{'DataType':'Send Email','SetValueTo':'PD.EmailSent','Email':{{'AllowEmailSending':{allowed},'To':'{to}','Subject':'About %PROPERTY_{{PD.Reference}}%','Body':'Dear %PROPERTY_{{PD.Customer}}%'}}}}";
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J15_TextAndDateConvertedBothWays()
+        public void TextAndDateConvertedBothWays()
         {
             string Convert(string type, string from, string to, string format, string extra = "") =>
                 $"{{'DataType':'Convert Date','SetValueTo':'{to}','DateConversion':{{'ConversionType':'{type}','ValueFrom':'{from}','StringFormat':'{format}'{extra}}}}}";

@@ -5,7 +5,7 @@ namespace Tests
     public class ValueListValidationTests
     {
         [Fact]
-        public void J25_NewItemsMustMatchTheActiveListsPattern()
+        public void NewItemsMustMatchTheActiveListsPattern()
         {
             var vault = new TestVault(@"{""ValuelistOperations"":{""ValuelistValidation"":[
                 {""Activated"":true,""Valuelist"":""VL.Country"",""RegExp"":""^[A-Z][a-z]+$"",""ValidationFailedMessage"":""One capitalised word.""},
