@@ -51,11 +51,11 @@ namespace PropertyCalculator
 
                 if (confs.SubStrings != null && confs.SubStrings.Count > 0)
                 {
-                    foreach (SubString q in confs.SubStrings)
+                    foreach (SubString subString in confs.SubStrings)
                     {
-                        if (q.RegExp != null && q.RegExp != "")
+                        if (subString.RegExp != null && subString.RegExp != "")
                         {
-                            var regExp = obj.ExpandPlaceholderText(q.RegExp, true, false);
+                            var regExp = obj.ExpandPlaceholderText(subString.RegExp, true, false);
                             if (regExp == null || regExp == "")
                             {
                                 // Any failure inside the try, including an empty pattern or no
@@ -70,7 +70,7 @@ namespace PropertyCalculator
                                 throw new Exception("There is no matches for set pattern.");
                             }
                             var newString = "";
-                            switch (q.ConditionType)
+                            switch (subString.ConditionType)
                             {
                                 // Takes everything before the match; removal drops only that
                                 // prefix, so the matched text stays at the start.
@@ -82,7 +82,7 @@ namespace PropertyCalculator
                                     }
                                     break;
                                 case "Pick first founded RegExp":
-                                    if (q.PickOnlySubexpression)
+                                    if (subString.PickOnlySubexpression)
                                     {
                                         // Requires a named group "value"; without one the result
                                         // is empty text and nothing is removed.
@@ -106,10 +106,10 @@ namespace PropertyCalculator
 
                             // A condition type not listed above leaves newString empty, which
                             // still overwrites the target.
-                            if (q.SaveSubStringTo != null)
+                            if (subString.SaveSubStringTo != null)
                             {
 
-                                var targetPropertyDef = PropertyDefCache.GetPropertyDef(q.SaveSubStringTo);
+                                var targetPropertyDef = PropertyDefCache.GetPropertyDef(subString.SaveSubStringTo);
 
                                 obj.SetProperty(targetPropertyDef.ID, targetPropertyDef.DataType, newString);
                             }

@@ -76,11 +76,11 @@ namespace PropertyCalculator
             // Conditions whose value is split by a delimiter produce one condition per part; the
             // cross product gives one search per combination. With two split conditions of 2 and 3
             // parts, 6 searches run.
-            IEnumerable<IEnumerable<SearchCondition>> listsSplitByComma = this.GetListSearchCombinations(searchFunctionality, obj);
+            IEnumerable<IEnumerable<SearchCondition>> listsSplitByDelimiter = this.GetListSearchCombinations(searchFunctionality, obj);
 
-            if (listsSplitByComma != null)
+            if (listsSplitByDelimiter != null)
             {
-                foreach (IEnumerable<SearchCondition> propertyConditions in listsSplitByComma)
+                foreach (IEnumerable<SearchCondition> propertyConditions in listsSplitByDelimiter)
                 {
                     SearchConditions searchConditions = new SearchConditionsClass();
                     foreach (SearchCondition condition in propertyConditions)

@@ -115,9 +115,9 @@ namespace PropertyCalculator
                 {
                     // Passing true appends each result instead of replacing it, so results
                     // accumulate across the loop; addNewValuesToBeginning decides the side.
-                    var calculateFromObjectFieldus = new CalculateExpression(calculationSettings, expression, true, addNewValuesToBeginning, multiLookupItem);
+                    var calculateFromObject = new CalculateExpression(calculationSettings, expression, true, addNewValuesToBeginning, multiLookupItem);
                     // Set the calculation result value to property, which we got selectd in the Property for Value field (SetValueTo)
-                    calculateFromObjectFieldus.Calculate(obj);
+                    calculateFromObject.Calculate(obj);
 
                 }
 

@@ -398,7 +398,7 @@ namespace PropertyCalculator
                 {
                     // Groups are sorted by EventHandlerForPropertyCalculation before they are
                     // modified. This sorted order is also the order that gets stored.
-                    Configuration.Classes = Configuration.Classes.OrderBy(ClassWithCalculatedProperties => ClassWithCalculatedProperties.EventHandlerForPropertyCalculation).ToList();
+                    Configuration.Classes = Configuration.Classes.OrderBy(group => group.EventHandlerForPropertyCalculation).ToList();
 
                     foreach (ClassWithCalculatedProperties group in Configuration.Classes)
                     {
