@@ -6,7 +6,7 @@ using MFilesAPI;
 using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.AppTasks;
 using Newtonsoft.Json.Linq;
-using MFsCommon;
+using MFiles.VAF.Common;
 using PropertyCalculator.Common;
 using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.ExtensionMethods;

@@ -287,4 +287,3 @@ namespace MFiles.VAF.Core { internal class Namespace { } }
 namespace MFiles.VAF.MultiserverMode { internal class Namespace { } }
 namespace MFiles.VAF.Extensions.ExtensionMethods { internal class Namespace { } }
 namespace MFilesAPI.Extensions { internal class Namespace { } }
-namespace MFsCommon { internal class Namespace { } }
